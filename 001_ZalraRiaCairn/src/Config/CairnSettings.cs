@@ -102,7 +102,7 @@ namespace ZalraRia.Cairn.Config
                 SettingScope.Local,
                 "Retained ignored preference. The saved value is preserved for compatibility; it does not show radius inputs or enable diagnostic logging.",
                 null,
-                retired: true);
+                hidden: true);
         }
 
         /// <summary>Section 2: the client's local visibility preferences.</summary>

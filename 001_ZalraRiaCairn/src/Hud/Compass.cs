@@ -190,8 +190,8 @@ public static class Compass
         {
             int degrees = ((reading % 360) + 360) % 360;
             StripMarkKind kind = degrees % 45 != 0
-                ? (degrees % TickStep != 0 ? StripMarkKind.Minor : StripMarkKind.Region)
-                : StripMarkKind.Major;
+                ? (degrees % TickStep != 0 ? StripMarkKind.Minor : StripMarkKind.Number)
+                : StripMarkKind.Point;
             yield return new StripMark(degrees, kind, (reading - heading) / span * width);
         }
     }

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using ZalraRia.Cairn.Weather;
 
 namespace ZalraRia.Cairn.Hud;
 

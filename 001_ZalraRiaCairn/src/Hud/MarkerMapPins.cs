@@ -157,7 +157,7 @@ namespace ZalraRia.Cairn.Hud
                 }
                 else
                 {
-                    shown = choices.Contains(entry) ? MarkerShown.ByPin : MarkerShown.Not;
+                    shown = choices.Contains(entry) ? MarkerShown.ByPin : MarkerShown.Hidden;
                 }
                 planned.Add(new MarkerMapPin(pin, entry, shown));
             }

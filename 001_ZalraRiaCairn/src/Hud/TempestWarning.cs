@@ -219,7 +219,7 @@ namespace ZalraRia.Cairn.Hud
         public string Token { get; }
 
         /// <summary>Whether a storm is in any phase.</summary>
-        public bool Running => Phase != TempestPhase.None;
+        public bool Running => Phase != TempestPhase.Idle;
     }
 
     /// <summary>

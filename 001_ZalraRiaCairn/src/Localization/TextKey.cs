@@ -8,7 +8,7 @@ public readonly struct TextKey
   /// <summary>
   /// Arguments is stored as given and not checked against the text's placeholders.
   /// </summary>
-  public TextKey(string key, int arguments)
+  public TextKey(string key, int arguments = 0)
   {
     Key = key;
     Arguments = arguments;

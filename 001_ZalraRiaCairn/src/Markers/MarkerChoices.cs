@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 
-namespace ZalraRia.Cairn.Markers;
+namespace ZalraRia.Cairn.Hud;
 
 /// <summary>
 /// Which compass markers a world shows, kept as plain text, one entry per line
