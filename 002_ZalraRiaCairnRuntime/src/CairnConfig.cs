@@ -66,7 +66,7 @@ namespace ZalraRia.Cairn.Runtime
             {
                 case SettingScope.Local: return ConfigScope.Local;
                 case SettingScope.ServerAuthoritative: return ConfigScope.ServerAuthoritative;
-                case SettingScope.StartupCheat: return ConfigScope.StartupCheat;
+                case SettingScope.Cheat: return ConfigScope.StartupCheat;
                 default: throw new ArgumentException("Unknown scope.", "scope");
             }
         }
@@ -256,7 +256,7 @@ namespace ZalraRia.Cairn.Runtime
         {
             // Startup cheat settings are bound with their Safe value and the raw description, so
             // they get no dependency or localized presentation.
-            if (setting.Scope == SettingScope.StartupCheat)
+            if (setting.Scope == SettingScope.Cheat)
                 return CyribexConfig.BindCheat(file, setting.Section, setting.Key, setting.Safe, setting.Description, acceptable);
             // Hidden settings also skip Describe, so they carry no dependency or presentation and
             // are excluded from the counts and tracking in Bind.

@@ -2,7 +2,7 @@ using ZalraRia.Cairn.Config;
 using ZalraRia.Cairn.Conversion;
 using ZalraRia.Cairn.Hud;
 using ZalraRia.Cairn.Integration;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Meadworks.Contracts;
 using System;
 using System.Collections.Generic;
@@ -59,7 +59,7 @@ namespace ZalraRia.Cairn.Runtime
 
             // The lookup into the other library may throw when it is absent, and that counts as no
             // window open.
-            try { return Meadworks.Crucible.UI.KitWindows.HudBlocked; }
+            try { return Cyribex.Crucible.UI.KitWindows.HudBlocked; }
             catch { return false; }
         }
 
@@ -185,19 +185,19 @@ namespace ZalraRia.Cairn.Runtime
         {
             switch (line.Kind)
             {
-                case TempestLineKind.Threatening:
+                case TempestLineKind.Warning:
                     return CairnText.Format(line.TextKey,
                         CairnText.Text(line.EventKey), line.Countdown);
-                case TempestLineKind.Due:
+                case TempestLineKind.Active:
                     return CairnText.Text(line.TextKey);
-                case TempestLineKind.Passing:
+                case TempestLineKind.Clearing:
                     return CairnText.Format(line.TextKey,
                         CairnText.Text(line.EventKey));
                 default: return "";
             }
         }
 
-        public static void Tick(MeadworksLog log)
+        public static void Tick(CyribexLog log)
         {
             // The line is cleared first, so every early return leaves no warning shown.
             Line = TempestLine.None;
@@ -205,9 +205,9 @@ namespace ZalraRia.Cairn.Runtime
             var s = Plugin.Settings;
             var p = Player.m_localPlayer;
             if (!Plugin.Ready || s == null || p == null) return;
-            if (CairnModules.StepAside.SteppedAside(CairnModule.TempestWarnings)) return;
+            if (CairnModules.StepAside.SteppedAside(CairnModule.Hud)) return;
 
-            long generation = Meadworks.Crucible.Plugin.Session.Generation;
+            long generation = Cyribex.Crucible.Plugin.Session.Generation;
             // A new session generation clears the notice history, so a warning already announced
             // in an earlier session can be announced again.
             if (generation != session) { session = generation; notice.Reset(); }
@@ -251,7 +251,7 @@ namespace ZalraRia.Cairn.Runtime
             pendingReaches = false;
         }
 
-        public static void Present(MeadworksLog log)
+        public static void Present(CyribexLog log)
         {
             // The centre notice is raised only while a warning line is showing, and only when the
             // notice tracker reports a change in revision, phase or reach.
@@ -271,7 +271,7 @@ namespace ZalraRia.Cairn.Runtime
             nextLook = Time.unscaledTime + LookInterval;
             try
             {
-                Meadworks.Crucible.Plugin.Services.Capabilities.TryResolve("meadworks.weather.events.detail",
+                Cyribex.Crucible.Plugin.Services.Capabilities.TryResolve("meadworks.weather.events.detail",
                     TempestDetail.ContractVersion, out detail);
             }
             catch (Exception) { detail = null; }
@@ -280,7 +280,7 @@ namespace ZalraRia.Cairn.Runtime
             if (detail != null || provider != null) return;
             try
             {
-                Meadworks.Crucible.Plugin.Services.Capabilities.TryResolve("meadworks.weather.events",
+                Cyribex.Crucible.Plugin.Services.Capabilities.TryResolve("meadworks.weather.events",
                     WeatherEventsContract.ContractVersion, out provider);
             }
             catch (Exception) { provider = null; }
@@ -316,24 +316,24 @@ namespace ZalraRia.Cairn.Runtime
         private const string MarkerSource = "TimeWeatherHudMarkers";
         private readonly ConfigFile config;
         private readonly CairnConfig settings;
-        private readonly MeadworksLog log;
+        private readonly CyribexLog log;
         private bool disposed;
         private float nextMarkers;
         private readonly List<IDisposable> registrations = new List<IDisposable>();
 
-        public CairnImport(ConfigFile config, CairnConfig settings, MeadworksLog log)
+        public CairnImport(ConfigFile config, CairnConfig settings, CyribexLog log)
         {
             this.config = config; this.settings = settings; this.log = log;
             foreach (ImportSource s in Enum.GetValues(typeof(ImportSource)))
             {
                 // The loop value is copied to a local before the lambdas capture it.
                 var source = s; var module = Source(source);
-                registrations.Add(MeadworksConversion.Register(new ConversionRegistration(
+                registrations.Add(CyribexConversion.Register(new ConversionRegistration(
                     "cairn." + source.ToString().ToLowerInvariant(), "com.meadworks.cairn", module.Guid, module.Name,
                     () => Available(source.ToString(), PathFor(source)), () => Prepare(source),
                     (document, resolutions, backup) => Apply(document, backup))));
             }
-            registrations.Add(MeadworksConversion.Register(new ConversionRegistration(
+            registrations.Add(CyribexConversion.Register(new ConversionRegistration(
                 "cairn.timeweatherhudmarkers", "com.meadworks.cairn", ModuleStepAside.TimeWeatherHud.Guid,
                 "TimeWeatherHud markers", () => Available(MarkerSource, MarkersPath), PrepareMarkers,
                 (document, resolutions, backup) => Apply(document, backup))));
@@ -372,8 +372,8 @@ namespace ZalraRia.Cairn.Runtime
                 CairnMarkers.Save(set.Choices);
                 // The queue is rewritten without this world and character's set. If that is
                 // refused, the save is undone through the catch.
-                if (!MeadworksConfig.Amend((ConfigEntry<string>)settings.Entry(CairnSettings.Import.PendingMarkers),
-                    "com.meadworks.cairn", ConfigScope.UserPreference, markers.Without(world.m_name, playerName), null, true).Applied)
+                if (!CyribexConfig.Amend((ConfigEntry<string>)settings.Entry(CairnSettings.Import.PendingMarkers),
+                    "com.meadworks.cairn", ConfigScope.Local, markers.Without(world.m_name, playerName), null, true).Applied)
                     throw new InvalidOperationException("Marker queue update refused.");
                 log.Info("Imported Cairn marker choices for the current character/world; previous choices backed up at " + backup + ".");
             }
@@ -394,8 +394,8 @@ namespace ZalraRia.Cairn.Runtime
         }
         static ModuleSource Source(ImportSource source) { return ModuleStepAside.Sources[(int)source]; }
         static string PathFor(ImportSource source) { return Path.Combine(Paths.ConfigPath, SourceImport.FileName(source)); }
-        static string MarkersPath { get { return Path.Combine(Paths.ConfigPath, "modauthor.valheim.timeweatherhud.markers.txt"); } }
-        static bool ServerFile() { return Meadworks.Crucible.Plugin.Session.Role == SessionRole.DedicatedServer || Meadworks.Crucible.Plugin.Session.Role == SessionRole.ListenHost; }
+        static string MarkersPath { get { return Path.Combine(Paths.ConfigPath, SourceImport.MarkersFileName); } }
+        static bool ServerFile() { return Cyribex.Crucible.Plugin.Session.Role == SessionRole.Dedicated || Cyribex.Crucible.Plugin.Session.Role == SessionRole.LocalAuthority; }
         string Imported { get { return settings.Get(CairnSettings.Import.ImportedSources); } }
         bool Available(string id, string path)
         {
@@ -439,9 +439,9 @@ namespace ZalraRia.Cairn.Runtime
             var selected = new List<ImportSource> { source };
             // Tveil and WhereIsIt are imported together when both are available. Sorting keeps
             // their order the same whichever one started the import.
-            if (source == ImportSource.Tveil || source == ImportSource.WhereIsIt)
+            if (source == ImportSource.NoFogBruhConfig || source == ImportSource.BetterFogConfig)
             {
-                ImportSource other = source == ImportSource.Tveil ? ImportSource.WhereIsIt : ImportSource.Tveil;
+                ImportSource other = source == ImportSource.NoFogBruhConfig ? ImportSource.BetterFogConfig : ImportSource.NoFogBruhConfig;
                 if (Available(other.ToString(), PathFor(other))) selected.Add(other);
             }
             selected.Sort();
@@ -464,7 +464,7 @@ namespace ZalraRia.Cairn.Runtime
             // instance is still live.
             if (preview == null || preview.Owner != this || disposed) throw new ArgumentException("Wrong or expired Cairn preview.");
             if (!backup) throw new InvalidOperationException("Cairn import requires a backup.");
-            if (Meadworks.Crucible.Plugin.Session.Role == SessionRole.Client) throw new InvalidOperationException("Disconnect before importing: remote config overlays must not replace this machine's preferences.");
+            if (Cyribex.Crucible.Plugin.Session.Role == SessionRole.Client) throw new InvalidOperationException("Disconnect before importing: remote config overlays must not replace this machine's preferences.");
             // A server-role change since the preview could alter the plan, so the preview must be
             // made again.
             if (preview.ServerFile != ServerFile()) throw new InvalidOperationException("Session changed; preview again.");
@@ -479,7 +479,7 @@ namespace ZalraRia.Cairn.Runtime
                 var entry = settings.Entry(setting);
                 // Every setting must be allowed before anything is written, so a block leaves the
                 // config untouched.
-                if (!MeadworksAuthority.Decide("com.meadworks.cairn", CairnConfig.Map(setting.Scope), true).Allowed)
+                if (!CyribexAuthority.Decide("com.meadworks.cairn", CairnConfig.Map(setting.Scope), true).Allowed)
                     throw new InvalidOperationException("Import blocked: " + setting.Key);
                 values.Add(setting.Id, value.Value); entries.Add(entry);
             }
@@ -492,11 +492,11 @@ namespace ZalraRia.Cairn.Runtime
             values.Add(CairnSettings.Import.ImportedSources.Id, string.Join(",", Imported.Split(',')
                 .Where(s => s.Length > 0).Concat(preview.Sources.Select(s => s.Id)).Distinct().ToArray()));
             entries.Add(settings.Entry(CairnSettings.Import.ImportedSources));
-            var target = MeadworksConversion.Target(config);
+            var target = CyribexConversion.Target(config);
             ((IValidatedConversionTarget)target).Validate(values);
             // The backup is written inside the amend, just before the atomic write, so only an
             // allowed write is backed up.
-            bool applied = MeadworksConfig.AmendBatch("com.meadworks.cairn", entries, () => { target.Backup(); target.WriteAtomic(values); },
+            bool applied = CyribexConfig.AmendBatch("com.meadworks.cairn", entries, () => { target.Backup(); target.WriteAtomic(values); },
                 "Cairn import").Applied;
             if (!applied) throw new InvalidOperationException("Cairn import was refused before writing.");
             // The marker queue is checked again on the next Tick.

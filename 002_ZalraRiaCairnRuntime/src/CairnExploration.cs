@@ -4,7 +4,7 @@ using BitArray = System.Collections.BitArray;
 using ZalraRia.Cairn.Config;
 using ZalraRia.Cairn.Integration;
 using ZalraRia.Cairn.Skill;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 using HarmonyLib;
 using UnityEngine;
 using USounds = UnityEngine.PostProcessing;
@@ -17,8 +17,8 @@ namespace ZalraRia.Cairn.Runtime
     /// </summary>
     public static class CairnExploration
     {
-        public static MeadworksSkill Skill => skill;
-        public static void Register(MeadworksLog log)
+        public static CyribexSkill Skill => skill;
+        public static void Register(CyribexLog log)
         {
             if (skill != null) return;
             try
@@ -31,13 +31,13 @@ namespace ZalraRia.Cairn.Runtime
                 // refused if the definition produces any other id.
                 if (definition.Id.Value != ExplorationNumber)
                     throw new InvalidOperationException("CS1 gives Exploration the number " + definition.Id.Value + ", Cairn pinned " + ExplorationNumber + ".");
-                skill = MeadworksSkills.Register(definition, MapTableIcon, CairnText.Translations);
+                skill = CyribexSkills.Register(definition, MapTableIcon, CairnText.Translations);
             }
             catch (Exception error) { skill = null; log.Error("Exploration skill not registered: " + error.GetType().Name + ": " + error.Message); }
         }
         public static float Level(Player player)
         {
-            return skill != null && player != null ? MeadworksSkills.EffectiveLevel(player, (Skills.SkillType)ExplorationNumber) : 0f;
+            return skill != null && player != null ? CyribexSkills.EffectiveLevel(player, (Skills.SkillType)ExplorationNumber) : 0f;
         }
         /// <summary>A player standing still for the configured hold explores
         /// around them.</summary>
@@ -53,7 +53,7 @@ namespace ZalraRia.Cairn.Runtime
                 Vector3 position = player.transform.position;
                 float waterLevel = ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f;
                 bool movedPastTolerance = ExplorationSkill.VantageResets(player.GetVelocity().magnitude, player.IsOnGround(), player.InInterior());
-                bool suppressedByModule = CairnModules.StepAside.SteppedAside(CairnModule.Vantage);
+                bool suppressedByModule = CairnModules.StepAside.SteppedAside(CairnModule.Radius);
                 // Vantage.Tick returns true only when the hold completes, and only then is the
                 // extra reveal made.
                 if (!Vantage.Tick(now, deltaSeconds, movedPastTolerance, position.y - waterLevel, Level(player), skillValues, suppressedByModule)) return;
@@ -78,8 +78,8 @@ namespace ZalraRia.Cairn.Runtime
             interacting = 0;
             naturalResponse = false;
             // Resets the explore scope to no source so later Explore calls earn nothing.
-            Scope.Exit(ExploreSource.None);
-            tickPrevious = ExploreSource.None;
+            Scope.Exit(ExploreSource.Other);
+            tickPrevious = ExploreSource.Other;
             failureLogged = false;
         }
         private static Sprite MapTableIcon()
@@ -101,7 +101,7 @@ namespace ZalraRia.Cairn.Runtime
         private const int ExplorationNumber = 1828632269;
         private static int interacting;
         private static bool naturalResponse;
-        private static MeadworksSkill skill;
+        private static CyribexSkill skill;
         private static ExploreSource tickPrevious;
         private static bool failureLogged;
         private static readonly ExploreScope Scope = new ExploreScope();
@@ -115,10 +115,10 @@ namespace ZalraRia.Cairn.Runtime
             [HarmonyPatch(typeof(Minimap), "UpdateExplore"), HarmonyPrefix]
             static void BeforeUpdateExplore(Player player)
             {
-                tickPrevious = Scope.Enter(player != null && player == Player.m_localPlayer ? ExploreSource.Tick : ExploreSource.None);
+                tickPrevious = Scope.Enter(player != null && player == Player.m_localPlayer ? ExploreSource.Natural : ExploreSource.Other);
             }
             [HarmonyPatch(typeof(Minimap), "UpdateExplore"), HarmonyFinalizer]
-            static void AfterUpdateExplore() { Scope.Exit(tickPrevious); tickPrevious = ExploreSource.None; }
+            static void AfterUpdateExplore() { Scope.Exit(tickPrevious); tickPrevious = ExploreSource.Other; }
 
             // Minimap.Explore has several callers; only calls made inside a
             // published source earn area experience.
@@ -127,7 +127,7 @@ namespace ZalraRia.Cairn.Runtime
             {
                 ExploreSource source = Scope.Current;
                 CairnConfig settings = Plugin.Settings;
-                if (source == ExploreSource.None || skill == null || settings == null || __instance == null) return;
+                if (source == ExploreSource.Other || skill == null || settings == null || __instance == null) return;
                 try
                 {
                     SkillValues skillValues = settings.Skill;
@@ -215,7 +215,7 @@ namespace ZalraRia.Cairn.Runtime
             // The step is scaled only on the local server instance acting as session authority
             // with at least one player connected.
             if (!Plugin.Ready || settings == null || __instance != ZNet.instance || !__instance.IsServer()
-                || !ZalraRia.Meadworks.Crucible.Plugin.Session.IsAuthority || __instance.GetNrOfPlayers() <= 0) return;
+                || !ZalraRia.Cyribex.Crucible.Plugin.Session.IsAuthority || __instance.GetNrOfPlayers() <= 0) return;
             dt = WorldTime.WorldClockRate.ScaleDelta(dt, settings.Get<float>(CairnSettings.WorldClock.Rate));
         }
     }
@@ -232,7 +232,7 @@ namespace ZalraRia.Cairn.Runtime
         }
         private static void Fog(USounds.PostProcessingBehaviour instance, USounds.PostProcessingComponentCommandBuffer<USounds.FogModel> component)
         {
-            if (CairnVisibility.Removes(Visibility.VisibilityEffect.Fog)) instance.RemoveCommandBuffer<USounds.FogModel>(); else instance.TryExecuteCommandBuffer<USounds.FogModel>(component);
+            if (CairnVisibility.Removes(Visibility.VisibilityEffect.DistanceFog)) instance.RemoveCommandBuffer<USounds.FogModel>(); else instance.TryExecuteCommandBuffer<USounds.FogModel>(component);
         }
         private static void Ambient(USounds.PostProcessingBehaviour instance, USounds.PostProcessingComponentCommandBuffer<USounds.AmbientOcclusionModel> component)
         {

@@ -460,10 +460,10 @@ public static class CairnHud
     private static Color WeatherTint(WeatherCategory category) => category switch
     {
         WeatherCategory.Clear => Gold,
-        WeatherCategory.Rain or WeatherCategory.Storm => new Color(0.62f, 0.78f, 1f, 1f),
-        WeatherCategory.Mist or WeatherCategory.Fog => new Color(0.88f, 0.95f, 1f, 1f),
-        WeatherCategory.Ash => new Color(0.85f, 0.62f, 0.5f, 1f),
-        WeatherCategory.Blood => new Color(1f, 0.45f, 0.35f, 1f),
+        WeatherCategory.Rain or WeatherCategory.Thunderstorm => new Color(0.62f, 0.78f, 1f, 1f),
+        WeatherCategory.Mist => new Color(0.88f, 0.95f, 1f, 1f),
+        WeatherCategory.AshRain => new Color(0.85f, 0.62f, 0.5f, 1f),
+        WeatherCategory.Boss => new Color(1f, 0.45f, 0.35f, 1f),
         _ => new Color(0.86f, 0.88f, 0.92f, 1f)
     };
 
@@ -472,14 +472,14 @@ public static class CairnHud
     {
         // The strip plate depends only on rows and width. Plate readiness is included so a plate
         // created later still triggers a redraw.
-        var drawn = (rows, panelWidth, PlateReady(HudRow.CompassPlate));
+        var drawn = (rows, panelWidth, PlateReady(HudRow.Compass));
         if (stripDrawn == drawn) return;
         stripDrawn = drawn;
         int height = HudLayout.PlankHeight(rows);
-        SetPlate(HudRow.CompassPlate, height > 0, 0f, 0, panelWidth, height,
+        SetPlate(HudRow.Compass, height > 0, 0f, 0, panelWidth, height,
             KitHudArt.CompassPlank, height * 4f);
         // Rivets are drawn only on a plate at least 34 units tall.
-        bool rivets = PlateReady(HudRow.CompassPlate) && height >= CapRivetMinHeight;
+        bool rivets = PlateReady(HudRow.Compass) && height >= CapRivetMinHeight;
         for (int i = 0; i < capRivets.Length; i++)
         {
             if (rivets)
@@ -646,9 +646,9 @@ public static class CairnHud
 
     private static Sprite EventGlyph(TempestGlyph glyph) => glyph switch
     {
-        TempestGlyph.Stopwatch => KitGlyphSprites.Of(KitGlyph.Time),
-        TempestGlyph.Sun => KitGlyphSprites.Of(KitGlyph.Sun),
-        TempestGlyph.Moon => KitGlyphSprites.Of(KitGlyph.Moon),
+        TempestGlyph.Snowflake => KitGlyphSprites.Of(KitGlyph.Snowflake),
+        TempestGlyph.Bolt => KitGlyphSprites.Of(KitGlyph.Bolt),
+        TempestGlyph.Cloud => KitGlyphSprites.Of(KitGlyph.Cloud),
         _ => KitGlyphSprites.Of(KitGlyph.Warning)
     };
 
@@ -678,7 +678,7 @@ public static class CairnHud
             // New plates move behind the labels. The compass plate is then moved first again so it
             // stays behind every other plate.
             image.transform.SetAsFirstSibling();
-            if (plates.TryGetValue(HudRow.CompassPlate, out Image strip)
+            if (plates.TryGetValue(HudRow.Compass, out Image strip)
                 && strip != null)
             {
                 strip.transform.SetAsFirstSibling();
@@ -787,7 +787,7 @@ public static class CairnHud
         pointer = Bar("Pointer", Gold);
         foreach (HudRow row in (HudRow[])Enum.GetValues(typeof(HudRow)))
         {
-            if (row != HudRow.Status && row != HudRow.CompassPlate)
+            if (row != HudRow.Status && row != HudRow.Compass)
             {
                 // Status and CompassPlate get no label. Radius inputs use size 10, heading 9, and
                 // the rest 11.
@@ -942,7 +942,7 @@ public static class CairnHud
             return;
         }
 
-        int top = HudLayout.Top(rows, HudRow.CompassPlate);
+        int top = HudLayout.Top(rows, HudRow.Compass);
         float centre = panelWidth * 0.5f;
         int span = settings.Get(CairnSettings.Hud.StripDegrees);
         Place(pointer.rectTransform, centre - 1, top + 1, 2, 6);
@@ -954,12 +954,12 @@ public static class CairnHud
                 marks.Add(Bar("Mark" + markIndex, Cream));
             }
             Image bar = marks[markIndex++];
-            float barHeight = mark.Kind == StripMarkKind.Cardinal ? 6
-                : mark.Kind == StripMarkKind.Half ? 4 : 2;
+            float barHeight = mark.Kind == StripMarkKind.Point ? 6
+                : mark.Kind == StripMarkKind.Number ? 4 : 2;
             Color tone = Cream;
             tone.a = (mark.Kind == StripMarkKind.Minor ? 0.55f : 0.9f) * Compass.EdgeFade(mark.Offset, width);
             // The north cardinal mark is drawn red.
-            if (mark.Degrees == 0 && mark.Kind == StripMarkKind.Cardinal)
+            if (mark.Degrees == 0 && mark.Kind == StripMarkKind.Point)
             {
                 tone = new Color(0.92f, 0.25f, 0.2f, tone.a);
             }

@@ -195,11 +195,11 @@ namespace ZalraRia.Cairn.Runtime
                 if (sprite == null && Enum.TryParse(planned.Pin.Type, out Minimap.PinType type)) sprite = minimap.GetSprite(type);
                 // Empty or null names stay as they are; otherwise the localized text is used, or
                 // the raw name when no localization exists.
-                string label = string.IsNullOrEmpty(planned.Pin.Name) ? planned.Pin.Name : Localization.instance?.Localize(planned.Pin.Name) ?? planned.Pin.Name;
+                string label = string.IsNullOrEmpty(planned.Pin.Name) ? planned.Pin.Name : global::Localization.instance?.Localize(planned.Pin.Name) ?? planned.Pin.Name;
                 drawn.Add(new KitMapPin(new Vector2(x, y), sprite, label)
                 {
                     Size = size,
-                    Tint = planned.Shown == MarkerShown.HiddenByChoice ? Dimmed : Color.white,
+                    Tint = planned.Shown == MarkerShown.Hidden ? Dimmed : Color.white,
                 });
             }
 

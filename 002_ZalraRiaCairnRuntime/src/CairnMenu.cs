@@ -25,7 +25,7 @@ namespace ZalraRia.Cairn.Runtime
                 Id,
                 () => CairnText.Text("ui_menu_markers"),
                 CairnSettingsWindow.Open,
-                () => Plugin.Ready && Plugin.AllowsUi && !CairnModules.StepAside.SteppedAside(CairnModule.Location),
+                () => Plugin.Ready && Plugin.AllowsUi && !CairnModules.StepAside.SteppedAside(CairnModule.Hud),
                 100);
 
             // The HUD entry also needs a local player, since hiding the HUD only makes sense in
@@ -34,7 +34,7 @@ namespace ZalraRia.Cairn.Runtime
                 HudId,
                 () => CairnText.Text(CairnHud.ToggledOff ? "ui_menu_hud_show" : "ui_menu_hud_hide"),
                 CairnHud.ToggleFromMenu,
-                () => Plugin.Ready && Plugin.AllowsUi && Player.m_localPlayer != null && !CairnModules.StepAside.SteppedAside(CairnModule.Location),
+                () => Plugin.Ready && Plugin.AllowsUi && Player.m_localPlayer != null && !CairnModules.StepAside.SteppedAside(CairnModule.Hud),
                 100);
         }
 

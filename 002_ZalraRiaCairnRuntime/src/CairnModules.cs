@@ -42,7 +42,7 @@ namespace ZalraRia.Cairn.Runtime
                     ModuleStepAside.Sources.Select(s => new SourceMod(s.Guid, s.Name)));
             }
 
-            const ImportSource source = ImportSource.Cairn;
+            const ImportSource source = ImportSource.TimeWeatherHudConfig;
             // A missing or unreadable import file reaches SourceSwitches.Read as null.
             var switches = SourceSwitches.Read(ReadConfig(SourceImport.FileName(source)));
             // Decided against the GUIDs of every plugin the chainloader has loaded.
@@ -61,17 +61,17 @@ namespace ZalraRia.Cairn.Runtime
             // rights.
             if (!global::ZalraRia.Cyribex.Crucible.Plugin.IsReady)
             {
-                return new SessionFacts(SessionKind.Client, ServerKind.None, false);
+                return new SessionFacts(SessionKind.RemoteClient, ServerKind.Unknown, false);
             }
             var session = global::ZalraRia.Cyribex.Crucible.Plugin.Session;
             switch (session.Role)
             {
                 case SessionRole.LocalAuthority:
-                    return new SessionFacts(SessionKind.SingleHost, ServerKind.Cairn, true);
+                    return new SessionFacts(SessionKind.Host, ServerKind.Cairn, true);
                 case SessionRole.Dedicated:
-                    return new SessionFacts(SessionKind.Dedicated, ServerKind.Cairn, true);
+                    return new SessionFacts(SessionKind.DedicatedServer, ServerKind.Cairn, true);
                 case SessionRole.Client:
-                    return new SessionFacts(SessionKind.Client, Server(), session.IsAdmin);
+                    return new SessionFacts(SessionKind.RemoteClient, Server(), session.IsAdmin);
                 default:
                     return SessionFacts.SinglePlayer;
             }
@@ -87,13 +87,13 @@ namespace ZalraRia.Cairn.Runtime
                     switch (CyribexAuthority.ServerProductOf(Plugin.Guid))
                     {
                         case ServerProduct.Cairn: return ServerKind.Cairn;
-                        case ServerProduct.Vanilla: return ServerKind.CrucibleOnly;
+                        case ServerProduct.Vanilla: return ServerKind.CrucibleWithoutCairn;
                     }
-                    return ServerKind.None;
+                    return ServerKind.Unknown;
                 case ServerCrucible.Vanilla:
                     return ServerKind.Vanilla;
                 default:
-                    return ServerKind.None;
+                    return ServerKind.Unknown;
             }
         }
 
@@ -127,7 +127,7 @@ namespace ZalraRia.Cairn.Runtime
             // The held notice needs ready authority, a holding gate and a known server, and is
             // shown at most once per generation.
             if (heldNoticedSession != session.Generation
-                && session.AuthorityReady && GatePolicy.Holds(facts) && facts.Server != ServerKind.None)
+                && session.AuthorityReady && GatePolicy.Holds(facts) && facts.Server != ServerKind.Unknown)
             {
                 heldNoticedSession = session.Generation;
                 var text = CairnText.Text("held_notice");

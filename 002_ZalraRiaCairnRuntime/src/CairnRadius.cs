@@ -6,7 +6,7 @@ using System.Reflection.Emit;
 using ZalraRia.Cairn.Config;
 using ZalraRia.Cairn.Radius;
 using ZalraRia.Cairn.Skill;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Meadworks.Contracts;
 using HarmonyLib;
 
@@ -128,7 +128,7 @@ namespace ZalraRia.Cairn.Runtime
             if (!keelLooked)
             {
                 keelLooked = true;
-                try { ZalraRia.Meadworks.Crucible.Plugin.Services.Capabilities.TryResolve<Func<float>>("meadworks.explore.radius", ExploreRadiusContract.ContractVersion, out keelFactor); }
+                try { ZalraRia.Cyribex.Crucible.Plugin.Services.Capabilities.TryResolve<Func<float>>("meadworks.explore.radius", ExploreRadiusContract.ContractVersion, out keelFactor); }
                 catch (Exception) { keelFactor = null; }
             }
             if (!grindstoneLooked)

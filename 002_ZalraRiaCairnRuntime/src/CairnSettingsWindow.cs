@@ -4,8 +4,8 @@ using BepInEx.Configuration;
 using ZalraRia.Cairn.Config;
 using ZalraRia.Cairn.Hud;
 using ZalraRia.Meadworks;
-using ZalraRia.Meadworks.Crucible;
-using ZalraRia.Meadworks.Crucible.UI;
+using ZalraRia.Cyribex.Crucible;
+using ZalraRia.Cyribex.Crucible.UI;
 using HarmonyLib;
 using TMPro;
 using UnityEngine;
@@ -37,17 +37,17 @@ public static class CairnSettingsWindow
 		// Any lost precondition closes the window, so it never outlives the player, the settings
 		// or permission to show ui.
 		if (!Plugin.Ready || !Plugin.AllowsUi || s is null || Player.m_localPlayer == null) { window?.Close(); return; }
-		InputContext ctx = IsOpen ? InputContext.Menu : InputContext.Gameplay;
+		InputContext ctx = IsOpen ? InputContext.Menu : InputContext.Hud;
 		// The shortcut is read in the menu context while open and in the gameplay context while
 		// closed, so one key both opens and closes the window. An unparsable key name skips the
 		// keyboard path but leaves the gamepad chord working.
-		if (!CairnModules.StepAside.SteppedAside(Integration.CairnModule.Hud) && MeadworksInput.Allows(ctx)
+		if (!CairnModules.StepAside.SteppedAside(Integration.CairnModule.Hud) && CyribexInput.Allows(ctx)
 			&& ((System.Enum.TryParse(s.Get(CairnSettings.Hud.SettingsKey), true, out KeyCode key)
-				&& MeadworksInput.Pressed(new KeyboardShortcut(key), ctx)) || CairnHud.PadChordPressed(s.Get(CairnSettings.Hud.GamepadSettings))))
+				&& CyribexInput.Pressed(new KeyboardShortcut(key), ctx)) || CairnHud.PadChordPressed(s.Get(CairnSettings.Hud.GamepadSettings))))
 			if (IsOpen) window.Close(); else Open();
 		if (!IsOpen) return;
 		// A language change forces a full redraw so every label is built again from the new text.
-		if (language != MeadworksBlockedOptions.Language) { language = MeadworksBlockedOptions.Language; dirty = true; }
+		if (language != CyribexBlockedOptions.Language) { language = CyribexBlockedOptions.Language; dirty = true; }
 		if (dirty) Draw();
 		list?.Tick();
 		Pad();
@@ -140,17 +140,17 @@ public static class CairnSettingsWindow
 	{
 		// No gamepad handling runs while text is being typed or a dialog is open, so those get the
 		// input.
-		if (!MeadworksInput.GamepadActive || MeadworksInput.Typing || list is null || KitAlmanacDialog.Active is not null)
+		if (!CyribexInput.GamepadActive || CyribexInput.Typing || list is null || KitAlmanacDialog.Active is not null)
 			return;
 		if (mapFocus && map is not null)
 		{
 			GameObject selected = EventSystem.current == null ? null : EventSystem.current.currentSelectedGameObject;
 			// Selecting a list row gives focus back to the list and ends map control.
 			if (selected != null && selected.transform.IsChildOf(list.Root)) { mapFocus = false; return; }
-			bool zoom = MeadworksInput.PadDown(PadButton.A);
+			bool zoom = CyribexInput.PadDown(PadButton.A);
 			map.Pad(ZInput.GetJoyLeftStick(), ZInput.GetJoyRTrigger() - ZInput.GetJoyLTrigger(), zoom, UnityEngine.Time.unscaledDeltaTime);
 			// A is consumed after zooming so the window's own A handling does not also act on it.
-			if (zoom) MeadworksInput.PadConsume(PadButton.A);
+			if (zoom) CyribexInput.PadConsume(PadButton.A);
 			return;
 		}
 	}
@@ -185,11 +185,11 @@ public static class CairnSettingsWindow
 					// different row keys.
 					rows.Add(new KitVirtualRow("pin:" + pinIndex + ":" + pin.Entry, 42f, rect =>
 					{
-						Button button = KitButton.Create(rect, "Value", (pin.Shown == MarkerShown.None ? "" : "• ") + (string.IsNullOrEmpty(pin.Pin.Name) ? CairnText.PinTypeName(pin.Pin.Type) : (Localization.instance?.Localize(pin.Pin.Name) ?? pin.Pin.Name)), () => {
+						Button button = KitButton.Create(rect, "Value", (pin.Shown == MarkerShown.Hidden ? "" : "• ") + (string.IsNullOrEmpty(pin.Pin.Name) ? CairnText.PinTypeName(pin.Pin.Type) : (global::Localization.instance?.Localize(pin.Pin.Name) ?? pin.Pin.Name)), () => {
 							// A pin that is already shown through its type only gets a hint.
 							// Nothing is saved in that case.
 							int index = plan.Pins.ToList().IndexOf(pin); MarkerToggle result = plan.Toggle(index, CairnMarkers.Load()); if (result.ShownByType) hint.text = CairnText.Format("ui_shown_by_type", CairnText.PinTypeName(pin.Pin.Type)); else if (result.Changed) { CairnMarkers.Save(result.Choices); RefreshMarkers(); } }, new Vector2(15f, -2f), new Vector2(295f, 30f));
-					KitTooltip.Set(button.gameObject, string.IsNullOrEmpty(pin.Pin.Name) ? CairnText.PinTypeName(pin.Pin.Type) : (Localization.instance?.Localize(pin.Pin.Name) ?? pin.Pin.Name), Ui("help_marker_pin") + (pin.Shown == MarkerShown.Type ? "\n" + CairnText.Format("ui_shown_by_type", CairnText.PinTypeName(pin.Pin.Type)) : ""));
+					KitTooltip.Set(button.gameObject, string.IsNullOrEmpty(pin.Pin.Name) ? CairnText.PinTypeName(pin.Pin.Type) : (global::Localization.instance?.Localize(pin.Pin.Name) ?? pin.Pin.Name), Ui("help_marker_pin") + (pin.Shown == MarkerShown.ByType ? "\n" + CairnText.Format("ui_shown_by_type", CairnText.PinTypeName(pin.Pin.Type)) : ""));
 					window.Focusable(button, 0, pinIndex + 1);
 				}, Unbind));
 			}
@@ -237,7 +237,7 @@ public static class CairnSettingsWindow
 		{
 			// This patch only intercepts pad input for this window, and only when no typing or
 			// dialog has the input.
-			if (!ReferenceEquals(__instance, window) || !IsOpen || MeadworksInput.Typing || KitAlmanacDialog.Active is not null) return true;
+			if (!ReferenceEquals(__instance, window) || !IsOpen || CyribexInput.Typing || KitAlmanacDialog.Active is not null) return true;
 			if (mapFocus && map is not null && button == PadButton.A)
 				return false;
 			if ((button != PadButton.RTrigger && button != PadButton.LTrigger) || list is null) return true;
@@ -249,7 +249,7 @@ public static class CairnSettingsWindow
 			// At the first or last row, or with no focused row, the press is passed on to the
 			// window's own handling.
 			if (index < 0 || target < 0 || target >= rowKeys.Count) return true;
-			MeadworksInput.PadConsume(button); list.Focus(rowKeys[target]); return false;
+			CyribexInput.PadConsume(button); list.Focus(rowKeys[target]); return false;
 		}
 	}
 }

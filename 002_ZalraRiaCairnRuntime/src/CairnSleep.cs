@@ -46,7 +46,7 @@ public static class CairnSleep
 			nextLook = Time.unscaledTime + 5f;
 			try
 			{
-				ZalraRia.Meadworks.Crucible.Plugin.Services.Capabilities.TryResolve<Func<Tuple<bool, int, int, int, double, bool, float>>>(
+				ZalraRia.Cyribex.Crucible.Plugin.Services.Capabilities.TryResolve<Func<Tuple<bool, int, int, int, double, bool, float>>>(
 					"meadworks.ember.sleep", EmberSleepContract.ContractVersion, out provider);
 			}
 			catch (Exception)

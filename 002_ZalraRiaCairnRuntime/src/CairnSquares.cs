@@ -1,7 +1,7 @@
 using ZalraRia.Cairn.Config;
 using ZalraRia.Cairn.Hud;
 using ZalraRia.Cairn.Integration;
-using ZalraRia.Meadworks.Crucible.UI;
+using ZalraRia.Cyribex.Crucible.UI;
 using UnityEngine;
 
 namespace ZalraRia.Cairn.Runtime;

@@ -85,7 +85,7 @@ namespace ZalraRia.Cairn.Runtime
                     return;
                 }
 
-                var mist = Removes(VisibilityEffect.ActiveMist);
+                var mist = Removes(VisibilityEffect.MistEmitters);
                 var fog = Removes(VisibilityEffect.DistanceFog);
                 if (!mist && !fog)
                 {
@@ -127,7 +127,7 @@ namespace ZalraRia.Cairn.Runtime
             [HarmonyPrefix]
             private static bool ParticleMistUpdate(ParticleMist __instance)
             {
-                if (!Removes(VisibilityEffect.MistParticles))
+                if (!Removes(VisibilityEffect.ParticleMist))
                 {
                     // Track the system so the mist strength can fade it.
                     if (installed)
@@ -177,7 +177,7 @@ namespace ZalraRia.Cairn.Runtime
             {
                 __result = VisibilityPolicy.SmokeAlpha(
                     __result,
-                    Removes(VisibilityEffect.FireSmoke),
+                    Removes(VisibilityEffect.Smoke),
                     installed ? smokeStrength : 1f);
             }
         }
@@ -215,7 +215,7 @@ namespace ZalraRia.Cairn.Runtime
             Scene.Clear();
             foreach (var target in VisibilityTargets.All)
             {
-                if (target.Kind == TargetKind.Environment || target.Kind == TargetKind.Location)
+                if (target.Kind == TargetKind.EnvironmentChild || target.Kind == TargetKind.LocationChild)
                 {
                     Scene.Add(new SceneTarget { Target = target });
                 }
@@ -301,10 +301,10 @@ namespace ZalraRia.Cairn.Runtime
                 : 1f;
             mistStrength = reading
                 ? s.Strength(CairnSettings.VisibilityStrength.Mist, affliction,
-                    VisibilityEffect.MistApproach, VisibilityEffect.MistParticles)
+                    VisibilityEffect.MistlandsMist, VisibilityEffect.ParticleMist)
                 : 1f;
             smokeStrength = reading
-                ? s.Strength(CairnSettings.VisibilityStrength.Smoke, affliction, VisibilityEffect.FireSmoke)
+                ? s.Strength(CairnSettings.VisibilityStrength.Smoke, affliction, VisibilityEffect.Smoke)
                 : 1f;
 
             // Named searches on the slower cadence.
@@ -553,7 +553,7 @@ namespace ZalraRia.Cairn.Runtime
                 switch (VisibilityPolicy.SceneAction(
                     Removing[(int)entry.Target.Effect], entry.Object.activeSelf, entry.Owned))
                 {
-                    case TargetAction.Remove:
+                    case TargetAction.Deactivate:
                         entry.Object.SetActive(false);
                         // Ownership records that the object was hidden here; only owned objects
                         // are restored.
@@ -571,7 +571,7 @@ namespace ZalraRia.Cairn.Runtime
         // emitter this class disabled, never one the game or another mod turned off.
         private static void ApplyEmitters()
         {
-            var removing = Removing[(int)VisibilityEffect.ActiveMist];
+            var removing = Removing[(int)VisibilityEffect.MistEmitters];
             // The sweep runs only when removal switches on. Emitters that appear later are caught
             // by the SetParticleArrayEnabled patch.
             if (removing && !emittersRemoved && EnvMan.instance != null)

@@ -4,7 +4,6 @@ using ZalraRia.Cairn.Config;
 using ZalraRia.Cairn.Conversion;
 using ZalraRia.Cairn.Hud;
 using ZalraRia.Cairn.Integration;
-using ZalraRia.Cairn.Time;
 using ZalraRia.Cairn.Visibility;
 using ZalraRia.Cyribex.Crucible;
 using HarmonyLib;
@@ -124,7 +123,7 @@ namespace ZalraRia.Cairn.Runtime
                 // Client presentation only, and only where Cairn owns it:
                 // a server has no screen value to write, and another mod that
                 // claimed visibility or radius keeps what it claimed.
-                if (AllowsUi && !CairnModules.StepAside.SteppedAside(CairnModule.RadiusPerception))
+                if (AllowsUi && !CairnModules.StepAside.SteppedAside(CairnModule.Radius))
                 {
                     harmony.PatchAll(typeof(CairnRadius.Patches));
                 }
