@@ -501,8 +501,8 @@ public sealed class Minimap : MonoBehaviour
     public static Minimap instance;
     public MapMode m_mode = MapMode.Small;
     public float m_exploreRadius = 100f;
-    public int m_textureSize = 256;
-    public float m_pixelSize = 64f;
+    public int m_textureSize = 512;
+    public float m_pixelSize = 12f;
     public float m_pinSizeLarge = 32f;
     public bool m_showSharedMapData = true;
     public BitArray m_explored;

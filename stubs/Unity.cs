@@ -209,15 +209,14 @@ namespace UnityEngine
             Time.time += deltaTime;
             Time.unscaledTime += deltaTime;
             Time.frameCount++;
-            foreach (MonoBehaviour behaviour in GameObject.Behaviours().ToList())
+            // As in Unity, every component new this frame starts before any component updates.
+            foreach (MonoBehaviour behaviour in GameObject.Behaviours().Where(b => !b.started).ToList())
             {
-                if (!behaviour.started)
-                {
-                    behaviour.started = true;
-                    Call(behaviour, "Start");
-                }
-                if (!behaviour.destroyed) Call(behaviour, "Update");
+                behaviour.started = true;
+                Call(behaviour, "Start");
             }
+            foreach (MonoBehaviour behaviour in GameObject.Behaviours().Where(b => b.started).ToList())
+                if (!behaviour.destroyed) Call(behaviour, "Update");
             Input.down.Clear();
         }
 
