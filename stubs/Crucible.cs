@@ -476,6 +476,15 @@ namespace ZalraRia.Cyribex.Crucible
         public static bool PadDown(PadButton button) => down.Contains(button);
         public static bool PadHeld(PadButton button) => held.Contains(button);
         public static void PadConsume(PadButton button) => down.Remove(button);
+
+        /// <summary>Back to no pad, no typing and the HUD's context.</summary>
+        public static void Reset()
+        {
+            held.Clear();
+            down.Clear();
+            GamepadActive = Typing = false;
+            Context = InputContext.Hud;
+        }
     }
 
     public sealed class ConversionRegistration

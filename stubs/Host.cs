@@ -118,5 +118,7 @@ public static class Host
         CyribexAuthority.Server = ServerCrucible.Unknown;
         CyribexAuthority.ServerProducts.Clear();
         CyribexHeadless.AllowsUi = true;
+        CyribexInput.Reset();
+        InventoryGui.s_visible = Menu.s_visible = StoreGui.s_visible = TextInput.s_visible = Hud.s_userHidden = false;
     }
 }
