@@ -87,10 +87,13 @@ namespace ZalraRia.Cyribex.Crucible.UI
         public static KitHudPanel Create(Transform parent, string name, Vector2 size, Vector2 at, string product, string id) =>
             new KitHudPanel(KitCanvas.Rect(parent, name, at, size));
 
+        /// <summary>Places the panel's top-left corner this far right and down from its parent's.</summary>
         public void SetPosition(Vector2 at)
         {
             Position = at;
-            Root.anchoredPosition = new Vector2(at.x, -at.y);
+            Rect area = Root.parent is RectTransform parent ? parent.rect : default;
+            Root.pivot = new Vector2(0f, 1f);
+            Root.anchoredPosition = new Vector2(area.xMin + at.x, area.yMax - at.y);
         }
 
         public void Update(bool visible, bool draggable, float scale, float fade)
@@ -281,6 +284,11 @@ namespace ZalraRia.Cyribex.Crucible.UI
             Value = value;
             Title = title;
             Detail = detail;
+            foreach (var (name, text) in new[] { ("Value", value), ("Title", title), ("Detail", detail) })
+            {
+                var label = Rect.Find(name)?.GetComponent<TMP_Text>() ?? KitCanvas.Text(Rect, name, "", 12f, KitAppearance.Color(KitColorRole.Text));
+                label.text = text;
+            }
         }
 
         public void Hide()

@@ -408,6 +408,7 @@ public sealed class Hud : MonoBehaviour
     public int m_effectsPerRow = 8;
 
     void Awake() => instance = this;
+    void Update() => UpdateStatusEffects(new List<StatusEffect>());
     public static bool IsUserHidden() => s_userHidden;
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -134,8 +134,9 @@ namespace UnityEngine
     public class Transform : Component, IEnumerable
     {
         readonly List<Transform> children = new List<Transform>();
+        Vector3 ownPosition;
         public Transform parent { get; private set; }
-        public Vector3 position { get; set; }
+        public virtual Vector3 position { get => ownPosition; set => ownPosition = value; }
         public Vector3 forward { get; set; } = new Vector3(0f, 0f, 1f);
         public Vector3 localScale { get; set; } = new Vector3(1f, 1f, 1f);
         public Vector3 lossyScale => parent == null ? localScale : Vector3.Scale(parent.lossyScale, localScale);
@@ -188,6 +189,12 @@ namespace UnityEngine
         public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 anchoredPosition { get; set; }
         public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
+        /// <summary>Laid out by offset alone: the parent's position plus the anchored position.</summary>
+        public override Vector3 position
+        {
+            get => (parent != null ? parent.position : default) + (Vector3)anchoredPosition;
+            set => anchoredPosition = (Vector2)(value - (parent != null ? parent.position : default));
+        }
         public Rect rect => new Rect(-pivot.x * sizeDelta.x, -pivot.y * sizeDelta.y, sizeDelta.x, sizeDelta.y);
 
         public void GetWorldCorners(Vector3[] corners)
