@@ -119,6 +119,8 @@ public static class Host
         CyribexAuthority.ServerProducts.Clear();
         CyribexHeadless.AllowsUi = true;
         CyribexInput.Reset();
+        KitNotices.Shown.Clear();
+        foreach (var product in ZalraRia.Cyribex.Crucible.Plugin.Services.Products.ToList()) product.Dispose();
         InventoryGui.s_visible = Menu.s_visible = StoreGui.s_visible = TextInput.s_visible = Hud.s_userHidden = false;
     }
 }
