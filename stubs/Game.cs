@@ -533,6 +533,32 @@ public sealed class Minimap : MonoBehaviour
     public void Update()
     {
         if (Player.m_localPlayer != null) UpdateExplore(Time.deltaTime, Player.m_localPlayer);
+        if (m_mode == MapMode.Large && m_mapImageLarge != null) UpdatePins();
+    }
+
+    /// <summary>Gives each pin its icon, check mark and name on the large map, as the game draws them.</summary>
+    void UpdatePins()
+    {
+        RectTransform map = m_mapImageLarge.rectTransform;
+        foreach (PinData pin in m_pins)
+        {
+            if (pin.m_uiElement != null) continue;
+            var icon = new GameObject("pin", typeof(RectTransform), typeof(Image));
+            icon.transform.SetParent(map, false);
+            pin.m_uiElement = (RectTransform)icon.transform;
+            pin.m_uiElement.sizeDelta = new Vector2(32f, 32f);
+            WorldToMapPoint(pin.m_pos, out float mx, out float my);
+            pin.m_uiElement.anchoredPosition = new Vector2((mx - 0.5f) * map.sizeDelta.x, (my - 0.5f) * map.sizeDelta.y);
+            pin.m_iconElement = icon.GetComponent<Image>();
+            pin.m_iconElement.sprite = pin.m_icon;
+            pin.m_checkedElement = new GameObject("checked", typeof(RectTransform), typeof(Image));
+            pin.m_checkedElement.transform.SetParent(icon.transform, false);
+            pin.m_checkedElement.SetActive(pin.m_checked);
+            var name = new GameObject("name", typeof(RectTransform));
+            name.transform.SetParent(icon.transform, false);
+            name.SetActive(pin.m_name.Length > 0);
+            pin.m_NamePinData = new PinNameData { PinNameGameObject = name };
+        }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -56,6 +56,10 @@ public static class Host
         var small = new GameObject("small", typeof(RectTransform));
         small.transform.SetParent(root.transform, false);
         minimap.m_smallRoot = small;
+        var large = new GameObject("map_large", typeof(RectTransform), typeof(UnityEngine.UI.RawImage));
+        large.transform.SetParent(root.transform, false);
+        ((RectTransform)large.transform).sizeDelta = new Vector2(1000f, 1000f);
+        minimap.m_mapImageLarge = large.GetComponent<UnityEngine.UI.RawImage>();
 
         var main = new GameObject("_GameMain");
         var environment = new GameObject("_Environment");
