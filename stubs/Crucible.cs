@@ -650,6 +650,7 @@ namespace ZalraRia.Cyribex.Crucible
             if (player == null || experience <= 0f || !CyribexSkills.Registered.Contains(this)) return;
             var progress = CyribexSkills.Progress(player, (Skills.SkillType)Definition.Id.Value);
             progress.Experience += experience;
+            progress.Total += experience;
             while (progress.Level < 100f && progress.Experience >= (progress.Level + 1f) * Definition.IncreaseStep)
             {
                 progress.Experience -= (progress.Level + 1f) * Definition.IncreaseStep;
@@ -666,6 +667,8 @@ namespace ZalraRia.Cyribex.Crucible
         {
             public float Level;
             public float Experience;
+            /// <summary>All experience ever raised.</summary>
+            public float Total;
         }
 
         static readonly Dictionary<(Player, Skills.SkillType), SkillProgress> progress = new Dictionary<(Player, Skills.SkillType), SkillProgress>();
