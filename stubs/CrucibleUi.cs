@@ -307,6 +307,9 @@ namespace ZalraRia.Cyribex.Crucible.UI
     {
         internal static readonly List<KitWindow> Open_ = new List<KitWindow>();
 
+        /// <summary>The windows open now.</summary>
+        public static IReadOnlyList<KitWindow> OpenWindows => Open_;
+
         KitWindow(RectTransform panel) => Panel = panel;
 
         public RectTransform Panel { get; private set; }
