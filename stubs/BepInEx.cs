@@ -248,7 +248,10 @@ namespace BepInEx.Configuration
             finally { SaveOnConfigSet = save; }
         }
 
-        public void Save()
+        public void Save() => SaveAs(ConfigFilePath, null);
+
+        /// <summary>Writes every bound entry to a file, with the given values, by "Section.Key", in place of the entries' own.</summary>
+        public void SaveAs(string path, IReadOnlyDictionary<string, object> values)
         {
             var text = new StringBuilder();
             if (owner != null) text.Append("## Settings file was created by plugin ").Append(owner.Name).Append(" v").Append(owner.Version).Append("\n## Plugin GUID: ").Append(owner.GUID).Append("\n\n");
@@ -261,11 +264,13 @@ namespace BepInEx.Configuration
                     text.Append("# Setting type: ").Append(entry.SettingType.Name).Append('\n');
                     text.Append("# Default value: ").Append(TomlTypeConverter.ConvertToString(entry.DefaultValue, entry.SettingType)).Append('\n');
                     if (entry.Description.AcceptableValues != null) text.Append(entry.Description.AcceptableValues.ToDescriptionString()).Append('\n');
-                    text.Append(entry.Definition.Key).Append(" = ").Append(entry.GetSerializedValue()).Append("\n\n");
+                    string value = values != null && values.TryGetValue(entry.Definition.ToString(), out object given)
+                        ? TomlTypeConverter.ConvertToString(given, entry.SettingType) : entry.GetSerializedValue();
+                    text.Append(entry.Definition.Key).Append(" = ").Append(value).Append("\n\n");
                 }
             }
-            Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath));
-            File.WriteAllText(ConfigFilePath, text.ToString());
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, text.ToString());
         }
 
         internal void OnSet()
@@ -299,6 +304,7 @@ namespace BepInEx.Configuration
         public static string ConvertToString(object value, Type type)
         {
             if (value == null) return "";
+            if (type == typeof(string)) return ((string)value).Replace("\\", "\\\\").Replace("\n", "\\n").Replace("\r", "\\r").Replace("\t", "\\t");
             if (type == typeof(bool)) return (bool)value ? "true" : "false";
             if (type == typeof(KeyboardShortcut)) return ((KeyboardShortcut)value).Serialize();
             if (value is IFormattable formattable) return formattable.ToString(null, CultureInfo.InvariantCulture);
@@ -307,7 +313,7 @@ namespace BepInEx.Configuration
 
         public static object ConvertToValue(string text, Type type)
         {
-            if (type == typeof(string)) return text;
+            if (type == typeof(string)) return System.Text.RegularExpressions.Regex.Replace(text, @"\\(.)", m => m.Groups[1].Value switch { "n" => "\n", "r" => "\r", "t" => "\t", var other => other });
             if (type == typeof(bool)) return bool.Parse(text);
             if (type == typeof(KeyboardShortcut)) return KeyboardShortcut.Deserialize(text);
             if (type.IsEnum) return Enum.Parse(type, text, true);

@@ -551,15 +551,10 @@ namespace ZalraRia.Cyribex.Crucible
         public void WriteAtomic(IReadOnlyDictionary<string, object> values)
         {
             Validate(values);
-            var written = new ConfigFile(file.ConfigFilePath + ".new", false);
-            foreach (var entry in file.Entries)
-            {
-                var copy = written.Bind(entry.Definition.Section, entry.Definition.Key, entry.GetSerializedValue(), new ConfigDescription(entry.Description.Description));
-                if (values.TryGetValue(entry.Definition.ToString(), out object value)) copy.Value = TomlTypeConverter.ConvertToString(value, entry.SettingType);
-            }
-            written.Save();
-            File.Copy(written.ConfigFilePath, file.ConfigFilePath, true);
-            File.Delete(written.ConfigFilePath);
+            string written = file.ConfigFilePath + ".new";
+            file.SaveAs(written, values);
+            File.Copy(written, file.ConfigFilePath, true);
+            File.Delete(written);
             file.Reload();
         }
     }
