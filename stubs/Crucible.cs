@@ -285,12 +285,13 @@ namespace ZalraRia.Cyribex.Crucible
             Bind(file, section, key, safeValue, new ConfigDescription(description, acceptable, "cheat"), ConfigScope.StartupCheat);
 
         /// <summary>
-        /// The value in force: on a remote client the server's value for a server-held setting, or the
-        /// fallback while the server has sent none; the local value everywhere else.
+        /// The value in force: on a remote client of a server that runs the product, the server's
+        /// value, or the fallback while the server has sent none; the local value everywhere else.
         /// </summary>
         public static T Effective<T>(ConfigEntry<T> entry, string product, ConfigScope scope, T fallback, bool fallbackWhileUnsynced)
         {
-            if (Plugin.Session.IsAuthority || scope == ConfigScope.Local) return entry.Value;
+            bool serverHolds = CyribexAuthority.Server == ServerCrucible.Cairn && CyribexAuthority.ServerProductOf(product) == ServerProduct.Cairn;
+            if (Plugin.Session.IsAuthority || scope == ConfigScope.Local || !serverHolds) return entry.Value;
             if (Plugin.Session.ServerValues.TryGetValue(entry.Definition.ToString(), out object value) && value is T typed) return typed;
             return fallbackWhileUnsynced ? fallback : entry.Value;
         }
