@@ -463,13 +463,14 @@ namespace ZalraRia.Cyribex.Crucible
 
         public static bool GamepadActive { get; set; }
         public static bool Typing { get; set; }
-        /// <summary>The context input currently goes to, as the open windows decide.</summary>
-        public static InputContext Context { get; set; } = InputContext.Hud;
+        /// <summary>The context input goes to: an open kit window, else the large map, else the HUD.</summary>
+        public static InputContext Context =>
+            ZalraRia.Cyribex.Crucible.UI.KitWindow.OpenWindows.Count > 0 ? InputContext.Menu : Minimap.IsOpen() ? InputContext.MapOpen : InputContext.Hud;
 
         public static bool Allows(InputContext context) => !Typing && Context == context;
         public static bool Pressed(KeyboardShortcut shortcut) => shortcut.MainKey != KeyCode.None && Input.GetKeyDown(shortcut.MainKey) && shortcut.Modifiers.All(Input.GetKey);
         public static bool Pressed(KeyboardShortcut shortcut, InputContext context) => Allows(context) && Pressed(shortcut);
-        public static bool Held(ConfigEntry<KeyboardShortcut> shortcut, InputContext context) => !Typing && shortcut.Value.IsPressed();
+        public static bool Held(ConfigEntry<KeyboardShortcut> shortcut, InputContext context) => Allows(context) && shortcut.Value.IsPressed();
 
         /// <summary>The host's pad: a button goes down for one frame and stays held until released.</summary>
         public static void PadPress(PadButton button) { down.Add(button); held.Add(button); }
@@ -484,7 +485,6 @@ namespace ZalraRia.Cyribex.Crucible
             held.Clear();
             down.Clear();
             GamepadActive = Typing = false;
-            Context = InputContext.Hud;
         }
     }
 

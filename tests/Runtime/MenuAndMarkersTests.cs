@@ -2,7 +2,9 @@ using System.Linq;
 using TMPro;
 using UnityEngine;
 using Xunit;
+using ZalraRia.Cairn.Config;
 using ZalraRia.Cairn.Hud;
+using Plugin = ZalraRia.Cairn.Runtime.Plugin;
 using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Cyribex.Crucible.UI;
 
@@ -35,6 +37,13 @@ public class MenuAndMarkersTests : CairnRun
         point.Click();
         Assert.Contains("type:Icon3", Player.m_customData[MarkerChoices.DataKey(42)]);
 
+        Plugin.Settings.Entry(CairnSettings.Hud.SettingsKey).BoxedValue = "F8";
+        Input.Press(KeyCode.F8);
+        Host.Run();
+        Assert.False(window.IsOpen);
+        Input.Press(KeyCode.F8);
+        Host.Run();
+        Assert.True(window.IsOpen);
         window.Close();
         Host.Run(1, 0.3f);
         Assert.Contains("400 m", Host.HudTexts());
