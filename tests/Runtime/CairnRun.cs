@@ -39,5 +39,6 @@ public abstract class CairnRun : IDisposable
     {
         Host.Quit();
         ManualLogSource.Written -= Log.Add;
+        if (Directory.Exists(ConfigPath)) Directory.Delete(ConfigPath, true);
     }
 }
