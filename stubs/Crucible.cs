@@ -600,7 +600,7 @@ namespace ZalraRia.Cyribex.Crucible
             Description = description;
             IncreaseStep = increaseStep;
             TextKey = textKey;
-            Id = new SkillId(StableHash(key) & int.MaxValue);
+            Id = new SkillId(ZalraRia.Cairn.Skill.SkillHash.CustomType(key));
         }
 
         public string Product { get; }
@@ -610,22 +610,6 @@ namespace ZalraRia.Cyribex.Crucible
         public float IncreaseStep { get; }
         public string TextKey { get; }
         public SkillId Id { get; }
-
-        /// <summary>The game's string hash: two interleaved runs over even and odd characters.</summary>
-        static int StableHash(string text)
-        {
-            unchecked
-            {
-                int even = 5381, odd = even;
-                for (int i = 0; i < text.Length && text[i] != '\0'; i += 2)
-                {
-                    even = ((even << 5) + even) ^ text[i];
-                    if (i == text.Length - 1 || text[i + 1] == '\0') break;
-                    odd = ((odd << 5) + odd) ^ text[i + 1];
-                }
-                return even + odd * 1566083941;
-            }
-        }
     }
 
     public sealed class CyribexSkill : IDisposable
