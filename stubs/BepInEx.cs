@@ -185,8 +185,6 @@ namespace BepInEx.Configuration
         internal ConfigEntry(ConfigFile file, ConfigDefinition definition, T defaultValue, ConfigDescription description)
             : base(file, definition, typeof(T), defaultValue, description) => value = Clamp(defaultValue);
 
-        public event EventHandler SettingChanged;
-
         public T Value
         {
             get => value;
@@ -195,7 +193,6 @@ namespace BepInEx.Configuration
                 T clamped = Clamp(value);
                 if (Equals(this.value, clamped)) return;
                 this.value = clamped;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
                 ConfigFile.OnSet();
             }
         }

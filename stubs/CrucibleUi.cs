@@ -58,9 +58,11 @@ namespace ZalraRia.Cyribex.Crucible.UI
 
     public static class KitAppearance
     {
+        // Raised when the player changes the kit's appearance; nothing here changes it.
+#pragma warning disable CS0067
         public static event Action Changed;
+#pragma warning restore CS0067
         public static Color Color(KitColorRole role) => role == KitColorRole.Text ? new Color(0.93f, 0.88f, 0.78f) : new Color(0.8f, 0.6f, 0.3f);
-        public static void Change() => Changed?.Invoke();
     }
 
     public enum KitGlyph { Moon, Sleep, Warning, Snowflake, Bolt, Cloud }
@@ -368,8 +370,6 @@ namespace ZalraRia.Cyribex.Crucible.UI
         public KitWindow Parent { get; }
 
         KitAlmanacDialog(KitWindow parent) => Parent = parent;
-
-        public static KitAlmanacDialog Show(KitWindow parent) => Active = new KitAlmanacDialog(parent);
 
         public static TMP_Text Label(RectTransform parent, string name, string text, Vector2 at, Vector2 size, float fontSize)
         {

@@ -172,7 +172,6 @@ namespace UnityEngine
             parent.children.Insert(0, this);
         }
 
-        public int childCount => children.Count;
         public Vector3 TransformPoint(Vector3 point) => position + Vector3.Scale(lossyScale, point);
         public Vector3 InverseTransformPoint(Vector3 point)
         {
@@ -282,7 +281,6 @@ namespace UnityEngine
     public static class Debug
     {
         public static event Action<string> Logged;
-        public static void Log(object message) => Logged?.Invoke(message?.ToString());
         public static void LogWarning(object message) => Logged?.Invoke("Warning: " + message);
         public static void LogException(Exception exception) => Logged?.Invoke("Exception: " + exception);
     }
@@ -356,7 +354,6 @@ namespace UnityEngine
         public float height { get; }
         public float xMax => xMin + width;
         public float yMax => yMin + height;
-        public bool Contains(Vector2 point) => point.x >= xMin && point.x <= xMax && point.y >= yMin && point.y <= yMax;
     }
 
     public struct Color
@@ -431,7 +428,6 @@ namespace UnityEngine
         public TextureWrapMode wrapMode { get; set; }
         public void SetPixels32(Color32[] colors) => pixels = (Color32[])colors.Clone();
         public Color32[] GetPixels32() => (Color32[])pixels.Clone();
-        public Color32 GetPixel32(int x, int y) => pixels[y * width + x];
         public void LoadRawTextureData(byte[] data)
         {
             raw = (byte[])data.Clone();
@@ -447,9 +443,8 @@ namespace UnityEngine
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
-            new Sprite { texture = texture, rect = rect };
+            new Sprite { texture = texture };
     }
 
     public sealed class Light : Behaviour
