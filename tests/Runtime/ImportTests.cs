@@ -5,6 +5,7 @@ using Xunit;
 using ZalraRia.Cairn.Config;
 using ZalraRia.Cairn.Conversion;
 using ZalraRia.Cairn.Hud;
+using ZalraRia.Cairn.Integration;
 using ZalraRia.Cairn.Runtime;
 using ZalraRia.Cyribex.Crucible;
 using Plugin = ZalraRia.Cairn.Runtime.Plugin;
@@ -19,7 +20,7 @@ public class RuntimeImportTests : CairnRun
     [Fact]
     public void ImportsPathfindersRadiusOnceWithABackup()
     {
-        string source = Path.Combine(ConfigPath, SourceImport.FileName(ImportSource.PathfinderConfig));
+        string source = Path.Combine(ConfigPath, ModuleStepAside.Pathfinder.Guid + ".cfg");
         Start(() => File.WriteAllText(source, "[Base]\nLandExploreRadius = 350\n"));
         var pathfinder = Conversion("cairn.pathfinderconfig");
         Assert.True(pathfinder.Available());

@@ -16,15 +16,15 @@ public static class SourceImport
     /// <summary>The file name the game uses for each source.</summary>
     public static string FileName(ImportSource source) => source switch
     {
-        ImportSource.PathfinderConfig => "dev.examplea.pathfinder.cfg",
-        ImportSource.NoFogBruhConfig => "exampleb.mods.nofogbruh.cfg",
-        ImportSource.BetterFogConfig => "ExampleCMods.BetterFog.cfg",
-        ImportSource.TimeWeatherHudConfig => "exampled.valheim.timeweatherhud.cfg",
+        ImportSource.PathfinderConfig => "dev.crystal.pathfinder.cfg",
+        ImportSource.NoFogBruhConfig => "vapok.mods.nofogbruh.cfg",
+        ImportSource.BetterFogConfig => "JevMods.BetterFog.cfg",
+        ImportSource.TimeWeatherHudConfig => "lazly.valheim.timeweatherhud.cfg",
         _ => throw new ArgumentException("Unknown source.", nameof(source)),
     };
 
     /// <summary>The marker list TimeWeatherHUD keeps beside its configuration.</summary>
-    public const string MarkersFileName = "exampled.valheim.timeweatherhud.markers.txt";
+    public const string MarkersFileName = "lazly.valheim.timeweatherhud.markers.txt";
 
     /// <summary>Plans one file. Unknown names are reported and left out.</summary>
     public static ImportPlan Plan(ImportSource source, string text, bool serverFile)
