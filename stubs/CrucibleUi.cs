@@ -238,7 +238,10 @@ namespace ZalraRia.Cyribex.Crucible.UI
         public IReadOnlyList<KitMapPin> Pins { get; private set; } = Array.Empty<KitMapPin>();
         public KitMapCamera Camera { get; } = new KitMapCamera();
 
-        public static KitMapView Create(RectTransform parent, string name, Vector2 at, Vector2 size) => new KitMapView(KitCanvas.Rect(parent, name, at, size));
+        /// <summary>The map view made last and not yet disposed, for a test's click.</summary>
+        public static KitMapView Shown { get; private set; }
+
+        public static KitMapView Create(RectTransform parent, string name, Vector2 at, Vector2 size) => Shown = new KitMapView(KitCanvas.Rect(parent, name, at, size));
 
         public void SetMap(Texture2D map) => Map = map;
         public void SetPins(List<KitMapPin> pins) => Pins = pins.ToList();
@@ -256,7 +259,11 @@ namespace ZalraRia.Cyribex.Crucible.UI
             }
         }
 
-        public void Dispose() => UnityEngine.Object.Destroy(Root.gameObject);
+        public void Dispose()
+        {
+            if (Shown == this) Shown = null;
+            UnityEngine.Object.Destroy(Root.gameObject);
+        }
     }
 
     public sealed class KitColumnSquare : IDisposable

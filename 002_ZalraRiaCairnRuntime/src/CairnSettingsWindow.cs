@@ -107,7 +107,7 @@ public static class CairnSettingsWindow
 		if (map is not null)
 		{
 			map.OnChanged = _ => RefreshMarkers();
-			map.OnShownByType = type => hint.text = CairnText.Format("ui_shown_by_type", type);
+			map.OnShownByType = type => hint.text = CairnText.Format("ui_shown_by_type", CairnText.PinTypeName(type));
 		// Rows are only built when the map gives a plan, so a failed map leaves the list empty.
 		MarkerMapPlan mapPlan = map.Refresh(); if (mapPlan is not null) BuildMarkers(rows, mapPlan);
 		}
