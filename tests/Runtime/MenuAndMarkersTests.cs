@@ -37,7 +37,7 @@ public class MenuAndMarkersTests : CairnRun
         point.Click();
         Assert.Contains("type:Icon3", Player.m_customData[MarkerChoices.DataKey(42)]);
         KitMapView.Shown.Select(KitMapView.Shown.Pins.ToList().FindIndex(p => p.Label == "Crypt"));
-        Assert.Contains("Shown because every Point pin is chosen.", labels = window.Panel.GetComponentsInChildren<TMP_Text>().Select(t => t.text).ToList());
+        Assert.Contains("Shown because every Point pin is chosen.", window.Panel.GetComponentsInChildren<TMP_Text>().Select(t => t.text).ToList());
 
         Plugin.Settings.Entry(CairnSettings.Hud.SettingsKey).BoxedValue = "F8";
         Input.Press(KeyCode.F8);
