@@ -378,12 +378,12 @@ public static class CairnHud
         float weatherRoom = HudLayout.WeatherTextRoom(panelWidth, hasClock ? clockBlock : 0f);
         string combined = forecast.Length > 0 && weather.Length > 0
             ? HudText.Dot(weather, forecast) : "";
-        // True when weather plus forecast does not fit the room even at the floor font size.
+        // False when weather plus forecast does not fit the room even at the floor font size.
         // HudText.WithForecast is then told to use only the forecast tail.
-        bool forecastTailOnly = combined.Length > 0
+        bool combinedFits = combined.Length > 0
             && !HudLayout.FitText(weatherText.GetPreferredValues(combined).x,
                 weatherRoom, WeatherSize, WeatherFloor).Item2;
-        string wxText = HudText.WithForecast(weather, forecast, forecastTailOnly);
+        string wxText = HudText.WithForecast(weather, forecast, combinedFits);
         weatherText.text = wxText;
         bool drawReading = wxText.Length > 0;
         float weatherIconWidth = ClockIconWidth;

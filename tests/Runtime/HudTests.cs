@@ -49,6 +49,18 @@ public class HudTests : CairnRun
     }
 
     [Fact]
+    public void WeatherRowKeepsTheForecastAloneWhenWeatherAndForecastDoNotFitTogether()
+    {
+        Start();
+        Assert.Contains("Clear in 10 min, wind NE 57%", Host.HudTexts());
+
+        Set(CairnSettings.Hud.ShowDay, false);
+        Set(CairnSettings.Hud.ShowTime, false);
+        Host.Run();
+        Assert.Contains("Clear · Clear in 10 min, wind NE 57%", Host.HudTexts());
+    }
+
+    [Fact]
     public void HidesBehindGameWindowsAndResetsTheToggleInANewWorld()
     {
         Start();
