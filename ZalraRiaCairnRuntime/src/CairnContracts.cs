@@ -437,7 +437,7 @@ namespace ZalraRia.Cairn.Runtime
         {
             if (!Available(source.ToString(), PathFor(source))) throw new InvalidOperationException("Source is unavailable or already imported.");
             var selected = new List<ImportSource> { source };
-            // Tveil and WhereIsIt are imported together when both are available. Sorting keeps
+            // NoFogBruh and BetterFog are imported together when both are available. Sorting keeps
             // their order the same whichever one started the import.
             if (source == ImportSource.NoFogBruhConfig || source == ImportSource.BetterFogConfig)
             {

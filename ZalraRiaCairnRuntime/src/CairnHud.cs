@@ -789,7 +789,7 @@ public static class CairnHud
         {
             if (row != HudRow.Status && row != HudRow.Compass)
             {
-                // Status and CompassPlate get no label. Radius inputs use size 10, heading 9, and
+                // Status and Compass get no label. Radius inputs use size 10, heading 9, and
                 // the rest 11.
                 TMP_Text label = Label(row.ToString(),
                     row == HudRow.RadiusInputs ? 10

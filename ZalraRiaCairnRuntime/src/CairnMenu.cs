@@ -29,7 +29,7 @@ namespace ZalraRia.Cairn.Runtime
                 100);
 
             // The HUD entry also needs a local player, since hiding the HUD only makes sense in
-            // game; both entries hide while the location module steps aside.
+            // game; both entries hide while the HUD module steps aside.
             hud = CyribexMenu.Register(
                 HudId,
                 () => CairnText.Text(CairnHud.ToggledOff ? "ui_menu_hud_show" : "ui_menu_hud_hide"),

@@ -83,7 +83,7 @@ namespace ZalraRia.Cairn.Runtime
             {
                 case ServerCrucible.Cairn:
                     // The server runs Cairn's crucible, so its product for Cairn's GUID decides
-                    // the result. Any other product gives None.
+                    // the result. Any other product gives Unknown.
                     switch (CyribexAuthority.ServerProductOf(Plugin.Guid))
                     {
                         case ServerProduct.Cairn: return ServerKind.Cairn;

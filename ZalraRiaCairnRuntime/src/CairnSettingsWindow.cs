@@ -38,7 +38,7 @@ public static class CairnSettingsWindow
 		// or permission to show ui.
 		if (!Plugin.Ready || !Plugin.AllowsUi || s is null || Player.m_localPlayer == null) { window?.Close(); return; }
 		InputContext ctx = IsOpen ? InputContext.Menu : InputContext.Hud;
-		// The shortcut is read in the menu context while open and in the gameplay context while
+		// The shortcut is read in the menu context while open and in the HUD context while
 		// closed, so one key both opens and closes the window. An unparsable key name skips the
 		// keyboard path but leaves the gamepad chord working.
 		if (!CairnModules.StepAside.SteppedAside(Integration.CairnModule.Hud) && CyribexInput.Allows(ctx)

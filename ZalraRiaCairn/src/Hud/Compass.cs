@@ -178,7 +178,7 @@ public static class Compass
 
     /// <summary>
     /// Every 5 degree mark in view, its kind set by what the reading is divisible by. The
-    /// cardinal and intercardinal points are a Major, the other 15 degree ticks a Region,
+    /// cardinal and intercardinal points are a Point, the other 15 degree ticks a Number,
     /// everything else a Minor.
     /// </summary>
     public static IEnumerable<StripMark> Marks(float heading, int stripDegrees, int width)

@@ -63,7 +63,7 @@ namespace ZalraRia.Cairn.Integration
     }
 
     /// <summary>
-    /// The game members Cairn depends on (D5), with what each hook is for.
+    /// The game members Cairn depends on, with what each hook is for.
     /// </summary>
     public static class HookTargets
     {
@@ -88,7 +88,7 @@ namespace ZalraRia.Cairn.Integration
             return new HookTarget(module, type, member, HookKind.Field, fieldType, status, purpose);
         }
 
-        /// <summary>The native post-processing members VM3 hooks for the
+        /// <summary>The native post-processing members hooked for the
         /// stock view-distance fog pass.</summary>
         public static IReadOnlyList<HookTarget> PostProcessing { get; } = System.Array.AsReadOnly(
             new[]
@@ -115,9 +115,9 @@ namespace ZalraRia.Cairn.Integration
                 // in place of the m_exploreRadius read, plus Character
                 // .InInterior for the one interior term.
                 M("Radius", "Minimap", "UpdateExplore", "Single,Player", HookStatus.Wired
-                    , "transpiler replaces the m_exploreRadius read with Cairn's radius (A7); "
+                    , "transpiler replaces the m_exploreRadius read with Cairn's radius; "
                     + "prefix and finalizer mark the natural explore scope for Exploration "
-                    + "experience (CA04b)"),
+                    + "experience"),
                 F(
                     "Radius",
                     "Minimap",
@@ -162,31 +162,31 @@ namespace ZalraRia.Cairn.Integration
                 M("Visibility", "LocationList", "GetAllLocationLists", "", HookStatus.Wired
                     , "biome location lists for Mistlands, cave, Ashlands and Deep North mist"),
 
-                // Time and weather HUD, by type (CA06b).
-                M("Hud", "EnvMan", "GetDayFraction", "", HookStatus.Wired, "clock time (CA06b)"),
-                M("Hud", "EnvMan", "GetCurrentDay", "", HookStatus.Wired, "day number (CA06b)"),
-                M("Hud", "EnvMan", "IsNight", "", HookStatus.Wired, "night fog density for the weather fallback (CA06b)"),
+                // Time and weather HUD, by type.
+                M("Hud", "EnvMan", "GetDayFraction", "", HookStatus.Wired, "clock time"),
+                M("Hud", "EnvMan", "GetCurrentDay", "", HookStatus.Wired, "day number"),
+                M("Hud", "EnvMan", "IsNight", "", HookStatus.Wired, "night fog density for the weather fallback"),
                 F("Hud", "EnvSetup", "m_name", "String", HookStatus.Wired
-                    , "weather category by environment name (CA06b)"),
+                    , "weather category by environment name"),
                 F("Hud", "EnvSetup", "m_isWet", "Boolean", HookStatus.Wired
-                    , "rain fallback for unknown environments (CA06b)"),
+                    , "rain fallback for unknown environments"),
                 F("Hud", "EnvSetup", "m_fogDensityDay", "Single", HookStatus.Wired
-                    , "fog fallback for unknown environments (CA06b)"),
+                    , "fog fallback for unknown environments"),
                 F("Hud", "EnvSetup", "m_fogDensityNight", "Single", HookStatus.Wired
-                    , "fog fallback for unknown environments (CA06b)"),
-                M("Hud", "Hud", "IsUserHidden", "", HookStatus.Wired, "hides with the game's HUD toggle (CA06b)"),
-                M("Hud", "Minimap", "IsOpen", "", HookStatus.Wired, "hidden on the large map (CA06b)"),
+                    , "fog fallback for unknown environments"),
+                M("Hud", "Hud", "IsUserHidden", "", HookStatus.Wired, "hides with the game's HUD toggle"),
+                M("Hud", "Minimap", "IsOpen", "", HookStatus.Wired, "hidden on the large map"),
                 M("Hud", "Menu", "UpdateNavigation", "", HookStatus.Wired
-                    , "owned pause-menu entry navigation (CA07b)"),
+                    , "owned pause-menu entry navigation"),
                 F("Hud", "Menu", "menuEntriesParent", "RectTransform", HookStatus.Wired
-                    , "owned settings entry parent (CA07b)"),
+                    , "owned settings entry parent"),
                 F("Hud", "Menu", "m_settingsButton", "Button", HookStatus.Wired
-                    , "native kit menu-button template (CA07b)"),
+                    , "native kit menu-button template"),
 
-                // Exploration, by type (CA04b).
+                // Exploration, by type.
                 M("Skill", "Minimap", "Explore", "Vector3,Single", HookStatus.Wired
                     , "prefix counts newly explored texels inside the natural or Vantage scope; "
-                    + "Vantage calls it (CA04b)"),
+                    + "Vantage calls it"),
                 F("Skill", "Minimap", "m_explored", "BitArray", HookStatus.Wired
                     , "the local player's explored texels, read before an explore"),
                 M("Skill", "Minimap", "WorldToPixel", "Vector3,Int32&,Int32&", HookStatus.Wired
@@ -195,7 +195,7 @@ namespace ZalraRia.Cairn.Integration
                     , "texel size in meters for area experience"),
                 F("Skill", "Minimap", "m_textureSize", "Int32", HookStatus.Wired, "explored map width in texels"),
                 M("Skill", "Minimap", "DiscoverLocation", "Vector3,Minimap/PinType,String,Boolean", HookStatus.Wired
-                    , "postfix: discovery experience when a new pin was added inside a natural response (CA04b)"),
+                    , "postfix: discovery experience when a new pin was added inside a natural response"),
                 M("Skill", "Vegvisir", "Interact", "Humanoid,Boolean,Boolean", HookStatus.Wired
                     , "natural discovery interaction scope"),
                 M("Skill", "RuneStone", "Interact", "Humanoid,Boolean,Boolean", HookStatus.Wired
@@ -206,7 +206,7 @@ namespace ZalraRia.Cairn.Integration
                 M("Skill", "Game", "RPC_DiscoverLocationResponse", "Int64,String,Int32,Vector3,Boolean"
                     , HookStatus.Wired, "natural response scope around the pin it adds"),
                 M("Skill", "Player", "AddKnownBiome", "BiomeSector", HookStatus.Wired
-                    , "prefix reads IsBiomeKnown, postfix pays new biome experience (CA04b)"),
+                    , "prefix reads IsBiomeKnown, postfix pays new biome experience"),
                 M("Skill", "Player", "IsBiomeKnown", "BiomeSector", HookStatus.Wired
                     , "biome known before AddKnownBiome"),
                 M("Skill", "Character", "IsOnGround", "", HookStatus.Wired, "Vantage stands on the ground"),
@@ -215,11 +215,11 @@ namespace ZalraRia.Cairn.Integration
                     , HookStatus.Wired, "Vantage notice"),
                 M("Skill", "ZNetScene", "GetPrefab", "String", HookStatus.Wired
                     , "map table prefab for the skill icon"),
-                F("Skill", "Piece", "m_icon", "Sprite", HookStatus.Wired, "map table icon, read at run time (D1)"),
+                F("Skill", "Piece", "m_icon", "Sprite", HookStatus.Wired, "map table icon, read at run time"),
 
-                // Map markers, by type (CA07a).
+                // Map markers, by type.
                 F("Markers", "Minimap", "m_pins", "List`1<Minimap/PinData>", HookStatus.Wired
-                    , "the player's map pins for the Markers map (CA07a)"),
+                    , "the player's map pins for the Markers map"),
                 M("Markers", "Minimap", "GetSprite", "Minimap/PinType", HookStatus.Wired
                     , "the game's own pin icons on the Markers map"),
                 M("Markers", "Minimap", "WorldToMapPoint", "Vector3,Single&,Single&", HookStatus.Wired
@@ -259,16 +259,16 @@ namespace ZalraRia.Cairn.Integration
                 F("Markers", "Minimap", "m_pinSizeLarge", "Single", HookStatus.Wired
                     , "the large map's pin size, matched by the Markers map's pins"),
                 F("Markers", "Player", "m_customData", "Dictionary`2<String,String>", HookStatus.Wired
-                    , "per-world marker choices in character data (C4)"),
+                    , "per-world marker choices in character data"),
                 M("Markers", "ZNet", "GetWorldUID", "", HookStatus.Wired
                     , "the world the marker choices belong to"),
 
-                // Map migration off ServerDevcommands (CA08).
+                // Map migration off ServerDevcommands.
                 M("Import", "ZNet", "GetWorld", "", HookStatus.Wired, "match imported world names to the current world"),
                 F("Import", "World", "m_name", "String", HookStatus.Wired, "source marker world name"),
                 M("Import", "Player", "GetPlayerName", "", HookStatus.Wired, "source marker character name"),
 
-                // CA15: Tidy Pins, by type.
+                // Tidy Pins, by type.
                 M("TidyPins", "Minimap", "Update", "", HookStatus.Wired
                     , "restore owned visuals before native refresh, then apply local tidy-pin presentation"),
                 F("TidyPins", "Minimap", "m_mode", "Minimap/MapMode", HookStatus.Wired

@@ -6,7 +6,7 @@ using ZalraRia.Cairn.Conversion;
 namespace ZalraRia.Cairn.Integration
 {
     /// <summary>
-    /// An installed mod a Cairn module yields to (D15).
+    /// An installed mod a Cairn module yields to.
     /// </summary>
     public sealed class ModuleSource
     {
@@ -62,7 +62,7 @@ namespace ZalraRia.Cairn.Integration
 
     /// <summary>
     /// A feature a module yields because another mod does it first
-    /// (<c>step_aside_*</c>, D15).
+    /// (<c>step_aside_*</c>).
     /// </summary>
     public readonly struct StepAsideNotice
     {
@@ -135,7 +135,7 @@ namespace ZalraRia.Cairn.Integration
     }
 
     /// <summary>
-    /// Decides which modules yield to installed mods. The decision is pure (D15): the
+    /// Decides which modules yield to installed mods. The decision is pure: the
     /// caller passes the installed GUIDs and the switches read from their files.
     /// </summary>
     public static class ModuleStepAside

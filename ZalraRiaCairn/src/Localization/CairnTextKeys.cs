@@ -8,7 +8,7 @@ using ZalraRia.Cairn.Visibility;
 
 namespace ZalraRia.Cairn.Localization
 {
-    /// <summary>The key names CA10 localizes, shared by the catalogue and by
+    /// <summary>The key names Cairn localizes, shared by the catalogue and by
     /// the plugin's own lookups so the two cannot drift apart.</summary>
     public static class CairnTextKeys
     {
