@@ -57,10 +57,10 @@ namespace ZalraRia.Cairn.Hud
             // The share is taken over players - 1 and capped at 1. For example, 2 sleeping of 5
             // players gives 2/4, shown as "50". A boost needs at least two players; otherwise it
             // shows "0".
-            double skipper = extraRate > 0d && players > 1
+            double share = extraRate > 0d && players > 1
                 ? Math.Min(1d, (double)sleeping / (players - 1))
                 : 0d;
-            BoostPercent = Math.Max(0d, 100d * skipper)
+            BoostPercent = Math.Max(0d, 100d * share)
                 .ToString("F0", System.Globalization.CultureInfo.InvariantCulture);
             // Progress is clamped to 0..1 before scaling, so the text stays between "0" and "100".
             // NaN passes through Math.Min and Math.Max as NaN.

@@ -14,9 +14,9 @@ public readonly struct SleepRowCells
     public const float RivetInset = 3f;
     public const float Edge = 14f;     // The floor for MoonX whatever the panel width.
     /// <summary>
-    /// 26 matches CountMinWidth; the group is 18 + 3 + 20 + 3 + 26 + 8 + 36 = 114 wide.
+    /// The group is 18 + 3 + 20 + 3 + 26 + 8 + 36 = 114 wide.
     /// </summary>
-    public const float GroupWidth = Moon + Gap + Bed + Gap + 26f + BoostGap + BoostWidth;
+    public const float GroupWidth = Moon + Gap + Bed + Gap + CountMinWidth + BoostGap + BoostWidth;
 
     public SleepRowCells(float width, float height)
     {

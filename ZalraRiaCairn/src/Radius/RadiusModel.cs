@@ -94,9 +94,10 @@ public readonly struct RadiusValues
     new(minimum ?? Minimum, maximum ?? Maximum, land ?? Land, sea ?? Sea, AltitudeBonus, ForestPenalty,
       DaylightScale, WeatherScale);
 
-  /// <summary>The held-bottle copy: maximum capped at 2000 m, land at 200 m and sea at 300 m.</summary>
+  /// <summary>The held copy: maximum capped at 2000 m, land at 200 m and sea at 300 m.</summary>
   public RadiusValues Held() =>
-    With(maximum: Math.Min(Maximum, 2000f), land: Math.Min(Land, 200f), sea: Math.Min(Sea, 300f));
+    With(maximum: Math.Min(Maximum, Config.GatePolicy.HeldMaximumRadius), land: Math.Min(Land, Config.GatePolicy.HeldLandRadius),
+      sea: Math.Min(Sea, Config.GatePolicy.HeldSeaRadius));
 }
 
 /// <summary>The skill's factors: sea and land multipliers, and weather and night reductions from 0 to 1.</summary>
@@ -209,16 +210,16 @@ public static class RadiusModel
     float multiplier = 1f;
 
     // Light: the brighter of the directional and ambient magnitudes, scaled, reduced at night when darker.
-    float darkness = Math.Max(inputs.DirectionalLight.Magnitude, inputs.AmbientLight.Magnitude);
+    float brightness = Math.Max(inputs.DirectionalLight.Magnitude, inputs.AmbientLight.Magnitude);
     // A non-finite magnitude counts as 1, which makes the light term zero.
-    if (!IsFinite(darkness))
+    if (!IsFinite(brightness))
     {
-      darkness = 1f;
+      brightness = 1f;
     }
 
     // Only magnitudes below 1 are softened by the night reduction. Example: magnitude 0.4 at
     // daylight 0.5 gives -0.3, and a 0.5 reduction makes it -0.15.
-    float lightTerm = (darkness - 1f) * daylight;
+    float lightTerm = (brightness - 1f) * daylight;
     if (lightTerm < 0f)
     {
       lightTerm *= 1f - factors.NightReduction;
@@ -242,7 +243,7 @@ public static class RadiusModel
       {
         // SnowStorm scales with the light magnitude, so it weighs more in bright light than in
         // dark.
-        mistBonus += 0.7f * darkness;
+        mistBonus += 0.7f * brightness;
       }
     }
 

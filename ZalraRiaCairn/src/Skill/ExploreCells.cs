@@ -31,7 +31,7 @@ public static class ExploreCells
 
     // A negative radius counts as zero, so only the player's own cell is tested. Example: 100 m at
     // 12 m per cell is 8.33, rounded up to 9 cells.
-    int cell = (int)Math.Ceiling((double)(Math.Max(0f, radius) / pixelSize));
+    int cell = (int)Math.Ceiling(Math.Max(0f, radius) / pixelSize);
     long squared = (long)cell * cell;
     int count = 0;
     // The loops are clipped to the texture, so cells off its edge are never tested.

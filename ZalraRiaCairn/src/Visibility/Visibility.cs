@@ -73,12 +73,12 @@ public static class VisibilityEffects
 }
 
 /// <summary>
-/// Every rule about what a potion does. Pure: the runtime reads <see cref="Removes"/> to know what
+/// Every rule about which effects are removed. Pure: the runtime reads <see cref="Removes"/> to know what
 /// is gone.
 /// </summary>
 public static class VisibilityPolicy
 {
-  /// <summary>The gate-like mists, which a held potion or a gate keeps.</summary>
+  /// <summary>The gate-like mists, which stay while the gate holds.</summary>
   public static bool IsGateLike(VisibilityEffect effect) =>
     effect is VisibilityEffect.MistlandsMist or VisibilityEffect.ParticleMist or VisibilityEffect.CaveMist;
 
@@ -126,7 +126,7 @@ public static class VisibilityPolicy
   /// </summary>
   /// <param name="strength">The requested strength.</param>
   /// <param name="serverAllows">The effect's server setting allows.</param>
-  /// <param name="held">A potion is held.</param>
+  /// <param name="held">The gate holds.</param>
   /// <param name="gateLike">The effect is one a gate keeps.</param>
   public static float Strength(float strength, bool serverAllows, bool held, bool gateLike) =>
     !serverAllows || (held && gateLike) || float.IsNaN(strength) ? 1f
