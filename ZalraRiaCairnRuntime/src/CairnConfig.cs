@@ -136,14 +136,14 @@ namespace ZalraRia.Cairn.Runtime
         public float Strength(CairnSetting<float> setting, bool held, params VisibilityEffect[] gates)
         {
             // Strength is allowed only if every gate is allowed by the server; with no gates,
-            // allowed stays true and support stays false.
-            bool allowed = true, support = false;
+            // allowed stays true and gateLike stays false.
+            bool allowed = true, gateLike = false;
             foreach (VisibilityEffect gate in gates)
             {
                 allowed &= Get(CairnSettings.VisibilityServer.Allow(gate));
-                support |= VisibilityPolicy.IsGateLike(gate);
+                gateLike |= VisibilityPolicy.IsGateLike(gate);
             }
-            return VisibilityPolicy.Strength(Get(setting), allowed, held, support);
+            return VisibilityPolicy.Strength(Get(setting), allowed, held, gateLike);
         }
 
         public void Shutdown()
@@ -238,13 +238,13 @@ namespace ZalraRia.Cairn.Runtime
                 string displayName = CairnText.SettingName(setting), displayHelp = CairnText.SettingHelp(setting);
                 // TidyPins has its own help key, so an untranslated lookup for it is recognised by
                 // that key instead of the standard one.
-                string defaultMapHelp = setting == CairnSettings.Map.TidyPins ? "tidy_pins_description"
+                string defaultHelp = setting == CairnSettings.Map.TidyPins ? "tidy_pins_description"
                     : Localization.CairnTextKeys.SettingHelp(setting);
                 // A lookup that returns its own key, or one of the generic remove and
                 // allow-removing keys, means no specific translation exists, so the name falls
                 // back to the default.
                 if (displayName == Localization.CairnTextKeys.Setting(setting) || displayName == "setting_remove" || displayName == "setting_allow_removing") displayName = null;
-                if (displayHelp == defaultMapHelp || displayHelp == "help_remove" || displayHelp == "help_allow_removing") displayHelp = null;
+                if (displayHelp == defaultHelp || displayHelp == "help_remove" || displayHelp == "help_allow_removing") displayHelp = null;
                 return new ConfigPresentationText(displayName, null, displayHelp);
             });
             // The dependency, when present, is placed before the presentation in the tag list.

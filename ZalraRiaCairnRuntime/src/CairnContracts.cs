@@ -70,8 +70,8 @@ namespace ZalraRia.Cairn.Runtime
 
             var effects = hud.m_statusEffects;
             // The configured width is clamped to at least 1, because Place divides by it.
-            int two = Math.Max(1, hud.m_effectsPerRow);
-            int per = two;
+            int configured = Math.Max(1, hud.m_effectsPerRow);
+            int per = configured;
             var canvas = hud.m_rootObject != null ? hud.m_rootObject.transform as RectTransform : null;
 
             // The hold is asked every frame, whichever branch runs, so it can track when a window
@@ -81,7 +81,7 @@ namespace ZalraRia.Cairn.Runtime
             {
                 // A held width never grows past the width last computed or the configured width.
                 // With no held value yet (0), the configured width applies.
-                per = heldPerRow > 0 ? Math.Min(heldPerRow, two) : two;
+                per = heldPerRow > 0 ? Math.Min(heldPerRow, configured) : configured;
             }
             else if (effects.Count > 1 && canvas != null && effects[0] != null)
             {
@@ -112,7 +112,7 @@ namespace ZalraRia.Cairn.Runtime
                 // Item3+Item5, and the first row's band as screenY to screenY+pitch. The result is
                 // the per-row count, no higher than the configured one.
                 per = Hud.HudLayout.StatusEffectsPerRow(
-                    two,
+                    configured,
                     screenX,
                     pitch,
                     hudArea.Item1, hudArea.Item2 + hudArea.Item4,
@@ -126,12 +126,12 @@ namespace ZalraRia.Cairn.Runtime
 
             // The configured width needs no placement when the icons were never moved. After a
             // narrower layout, one more Place call is still needed to move them back.
-            if (per == two && !adjusted) return;
+            if (per == configured && !adjusted) return;
 
             Place(hud, per);
             // adjusted records whether the icons now sit away from the game's own layout, and so
             // whether Reset or a later frame must restore them.
-            adjusted = per != two;
+            adjusted = per != configured;
         }
 
         private static void Place(global::Hud hud, int perRow)

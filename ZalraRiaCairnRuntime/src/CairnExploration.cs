@@ -7,7 +7,7 @@ using ZalraRia.Cairn.Skill;
 using ZalraRia.Cyribex.Crucible;
 using HarmonyLib;
 using UnityEngine;
-using USounds = UnityEngine.PostProcessing;
+using PostProcessing = UnityEngine.PostProcessing;
 
 namespace ZalraRia.Cairn.Runtime
 {
@@ -227,16 +227,16 @@ namespace ZalraRia.Cairn.Runtime
     {
         public static void Install(HarmonyLib.Harmony harmony)
         {
-            var execute = AccessTools.DeclaredMethod(typeof(USounds.PostProcessingBehaviour), "OnPreRender");
+            var execute = AccessTools.DeclaredMethod(typeof(PostProcessing.PostProcessingBehaviour), "OnPreRender");
             harmony.Patch(execute, transpiler: new HarmonyMethod(typeof(CairnPostProcessing), nameof(Transpile)));
         }
-        private static void Fog(USounds.PostProcessingBehaviour instance, USounds.PostProcessingComponentCommandBuffer<USounds.FogModel> component)
+        private static void Fog(PostProcessing.PostProcessingBehaviour instance, PostProcessing.PostProcessingComponentCommandBuffer<PostProcessing.FogModel> component)
         {
-            if (CairnVisibility.Removes(Visibility.VisibilityEffect.DistanceFog)) instance.RemoveCommandBuffer<USounds.FogModel>(); else instance.TryExecuteCommandBuffer<USounds.FogModel>(component);
+            if (CairnVisibility.Removes(Visibility.VisibilityEffect.DistanceFog)) instance.RemoveCommandBuffer<PostProcessing.FogModel>(); else instance.TryExecuteCommandBuffer<PostProcessing.FogModel>(component);
         }
-        private static void Ambient(USounds.PostProcessingBehaviour instance, USounds.PostProcessingComponentCommandBuffer<USounds.AmbientOcclusionModel> component)
+        private static void Ambient(PostProcessing.PostProcessingBehaviour instance, PostProcessing.PostProcessingComponentCommandBuffer<PostProcessing.AmbientOcclusionModel> component)
         {
-            if (CairnVisibility.Removes(Visibility.VisibilityEffect.AmbientOcclusion)) instance.RemoveCommandBuffer<USounds.AmbientOcclusionModel>(); else instance.TryExecuteCommandBuffer<USounds.AmbientOcclusionModel>(component);
+            if (CairnVisibility.Removes(Visibility.VisibilityEffect.AmbientOcclusion)) instance.RemoveCommandBuffer<PostProcessing.AmbientOcclusionModel>(); else instance.TryExecuteCommandBuffer<PostProcessing.AmbientOcclusionModel>(component);
         }
         /// <summary>
         /// Redirects the fog and ambient occlusion TryExecuteCommandBuffer calls in OnPreRender to
@@ -244,19 +244,19 @@ namespace ZalraRia.Cairn.Runtime
         /// </summary>
         private static IEnumerable<CodeInstruction> Transpile(IEnumerable<CodeInstruction> instructions)
         {
-            var methods = System.Linq.Enumerable.ToList(instructions);
+            var codes = System.Linq.Enumerable.ToList(instructions);
             var types = new Dictionary<Type, string>
             {
-                [typeof(USounds.FogModel)] = nameof(Fog),
-                [typeof(USounds.AmbientOcclusionModel)] = nameof(Ambient)
+                [typeof(PostProcessing.FogModel)] = nameof(Fog),
+                [typeof(PostProcessing.AmbientOcclusionModel)] = nameof(Ambient)
             };
             var calls = new List<(CodeInstruction instruction, Type type)>();
-            foreach (var instruction in methods)
+            foreach (var instruction in codes)
             {
                 if ((instruction.opcode != System.Reflection.Emit.OpCodes.Call
                         && instruction.opcode != System.Reflection.Emit.OpCodes.Callvirt)
                     || !(instruction.operand is System.Reflection.MethodInfo method) || method.DeclaringType
-                    != typeof(USounds.PostProcessingBehaviour) || method.Name != "TryExecuteCommandBuffer"
+                    != typeof(PostProcessing.PostProcessingBehaviour) || method.Name != "TryExecuteCommandBuffer"
                     || !method.IsGenericMethod) continue;
                 Type[] arguments = method.GetGenericArguments();
                 if (arguments.Length == 1 && types.ContainsKey(arguments[0])) calls.Add((instruction, arguments[0]));
@@ -266,7 +266,7 @@ namespace ZalraRia.Cairn.Runtime
             if (calls.Count != 2 || System.Linq.Enumerable.Count(System.Linq.Enumerable.Distinct(System.Linq.Enumerable.Select(calls, entry => entry.type))) != 2)
             {
                 UnityEngine.Debug.LogWarning("Cairn post-processing calls changed; keeping native fog and ambient occlusion command buffers.");
-                return methods;
+                return codes;
             }
             foreach (var (instruction, type) in calls)
             {
@@ -275,7 +275,7 @@ namespace ZalraRia.Cairn.Runtime
                 instruction.opcode = System.Reflection.Emit.OpCodes.Call;
                 instruction.operand = AccessTools.DeclaredMethod(typeof(CairnPostProcessing), types[type]);
             }
-            return methods;
+            return codes;
         }
     }
 }

@@ -271,18 +271,18 @@ namespace ZalraRia.Cairn.Runtime
         private static class TempestGate
         {
             private static Type type;
-            private static bool found;
+            private static bool searched;
             private static System.Reflection.MethodInfo allows;
             private static System.Reflection.MethodInfo fallback;
             private static Func<string, bool> allowsCall;
 
             /// <summary>
             /// Searches loaded assemblies for the companion filter by exact name; the search is
-            /// skipped once found is set.
+            /// skipped once searched is set.
             /// </summary>
             private static void Look()
             {
-                if (found)
+                if (searched)
                     return;
                 foreach (System.Reflection.Assembly asm in AppDomain.CurrentDomain.GetAssemblies())
                 {
@@ -291,7 +291,7 @@ namespace ZalraRia.Cairn.Runtime
                     type = asm.GetType("ZalraRia.Tempest.Runtime.TempestFilter");
                     break;
                 }
-                found = AssemblyScan.CacheMiss();
+                searched = AssemblyScan.CacheMiss();
                 if (type == null)
                     return;
                 allows = type.GetMethod("Allows", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static);

@@ -151,12 +151,12 @@ public static class CairnHud
             showingSleep = false;
         }
 
-        bool inventory = hudBlocked
+        bool panelBlocked = hudBlocked
             || global::Hud.IsUserHidden()
             || Minimap.IsOpen() || InventoryGui.IsVisible() || Menu.IsVisible()
             || CairnSettingsWindow.IsOpen;
         if (!HudLayout.Visible(settings.Get(CairnSettings.Hud.Enabled), Plugin.AllowsUi, stepped,
-                ToggledOff, inventory))
+                ToggledOff, panelBlocked))
         {
             HideHud();
             return;
@@ -234,15 +234,13 @@ public static class CairnHud
             placement = place;
         }
 
-        EnvMan environment = env;
-        Transform camera = player.transform;
         // The heading follows the camera when there is one, otherwise the player's facing.
         Vector3 gaze = GameCamera.instance != null
-            ? GameCamera.instance.transform.forward : camera.forward;
+            ? GameCamera.instance.transform.forward : player.transform.forward;
         float heading = Compass.Heading(gaze.x, gaze.z);
         string language = CairnText.Language;
         long revision = CairnText.Revision;
-        DrawStatus(rows, options, width, environment, player, settings, language, revision);
+        DrawStatus(rows, options, width, env, player, settings, language, revision);
         DrawStrip(rows, options, heading, width);
         DrawHeading(rows, heading, width, language, revision);
         DrawExtras(rows, width, language, revision);
@@ -330,7 +328,7 @@ public static class CairnHud
             entry?.m_name, fog, entry?.m_isWet == true, player.InInterior());
         (string EventKey, TempestGlyph Glyph)? eventGlyph = TempestWarning.StatusEvent(
             category, entry?.m_name, CairnTempest.Line);
-        string eventKey = eventGlyph?.Item1;
+        string eventKey = eventGlyph?.EventKey;
         ForecastLine line = CairnForecast.Current;
         var drawn = (rows, panelWidth, day, hour, minute, time24, night, category,
             language, revision, eventKey, line.Visible, line.NameKey, line.Minutes,
@@ -366,8 +364,8 @@ public static class CairnHud
 
         clockText.text = clock;
         // The clock icon is drawn only when a time is shown; a day alone gets no icon.
-        bool drawWeather = hasClock && options.ShowTime;
-        float timeIcon = drawWeather ? ClockIconWidth : 0f;
+        bool drawClockIcon = hasClock && options.ShowTime;
+        float timeIcon = drawClockIcon ? ClockIconWidth : 0f;
         float timeRoom = HudLayout.StatusRoom(panelWidth) - timeIcon;
         float timeWidth = hasClock ? Mathf.Min(
             clockText.GetPreferredValues(clock).x, timeRoom) : 0f;
@@ -390,10 +388,10 @@ public static class CairnHud
         float weatherWidth = 0f;
         if (drawReading)
         {
-            (float fit, bool truncate) = HudLayout.FitText(
+            (float fit, bool clipped) = HudLayout.FitText(
                 weatherText.GetPreferredValues(wxText).x, weatherRoom, WeatherSize, WeatherFloor);
             weatherText.fontSize = fit;
-            weatherText.overflowMode = truncate
+            weatherText.overflowMode = clipped
                 ? TextOverflowModes.Ellipsis : TextOverflowModes.Truncate;
             weatherWidth = Mathf.Min(weatherText.GetPreferredValues(wxText).x, weatherRoom);
         }
@@ -412,7 +410,7 @@ public static class CairnHud
         if (hasClock)
         {
             float clockContentX = clockX;
-            if (drawWeather)
+            if (drawClockIcon)
             {
                 SetIcon(clockIcon, HudIcons.Clock(night),
                     night ? MoonTint : Gold);
@@ -432,9 +430,9 @@ public static class CairnHud
         {
             // When only the forecast is shown, the icon follows the forecast category and any
             // status event glyph is dropped.
-            bool showingWarning = forecast.Length > 0 && wxText == forecast;
-            (string EventKey, TempestGlyph Glyph)? statusEvent = showingWarning ? null : eventGlyph;
-            WeatherCategory displayed = showingWarning ? line.Category : category;
+            bool forecastOnly = forecast.Length > 0 && wxText == forecast;
+            (string EventKey, TempestGlyph Glyph)? statusEvent = forecastOnly ? null : eventGlyph;
+            WeatherCategory displayed = forecastOnly ? line.Category : category;
             Sprite glyph = statusEvent.HasValue ? EventGlyph(statusEvent.Value.Glyph) : null;
             if (glyph != null)
             {
@@ -980,20 +978,20 @@ public static class CairnHud
             // their PinData below.
             var candidates = selected.Select((p, index) =>
                 new MarkerPin(index.ToString(), p.m_pos.x, p.m_pos.z));
-            int index2 = 0;
+            int markerIndex = 0;
             foreach (MarkerPin pin in Compass.Nearest(candidates, from.x, from.z,
                 settings.Get(CairnSettings.Hud.MaxMarkers), settings.Get(CairnSettings.Hud.MaxDistance)))
             {
-                if (index2 == markers.Count)
+                if (markerIndex == markers.Count)
                 {
                     var anchor = new GameObject(
-                        "Cairn_CompassPin" + index2, typeof(RectTransform), typeof(Image));
+                        "Cairn_CompassPin" + markerIndex, typeof(RectTransform), typeof(Image));
                     anchor.transform.SetParent(panel.Content, false);
                     var anchorImage = anchor.GetComponent<Image>();
                     anchorImage.raycastTarget = false;
-                    markers.Add((anchorImage, Label("CompassDistance" + index2, 8, Cream)));
+                    markers.Add((anchorImage, Label("CompassDistance" + markerIndex, 8, Cream)));
                 }
-                (Image icon, TMP_Text distance) = markers[index2++];
+                (Image icon, TMP_Text distance) = markers[markerIndex++];
                 var p = selected[int.Parse(pin.Id)];
                 StripPosition position = Compass.OnStrip(
                     Compass.Bearing(from.x, from.z, pin.X, pin.Z), heading, span, width);
@@ -1022,15 +1020,15 @@ public static class CairnHud
             }
         }
 
-        int point = 0;
+        int tickIndex = 0;
         foreach (StripTick tick in Compass.Ticks(heading, span, width))
         {
-            if (point == ticks.Count)
+            if (tickIndex == ticks.Count)
             {
-                ticks.Add(Label("CompassTick" + point, 9, Cream));
-                ticks[point].overflowMode = TextOverflowModes.Overflow;
+                ticks.Add(Label("CompassTick" + tickIndex, 9, Cream));
+                ticks[tickIndex].overflowMode = TextOverflowModes.Overflow;
             }
-            TMP_Text label = ticks[point++];
+            TMP_Text label = ticks[tickIndex++];
             bool masked = false;
             if (anyMarker)
             {

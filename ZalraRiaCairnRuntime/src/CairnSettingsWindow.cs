@@ -147,10 +147,10 @@ public static class CairnSettingsWindow
 			GameObject selected = EventSystem.current == null ? null : EventSystem.current.currentSelectedGameObject;
 			// Selecting a list row gives focus back to the list and ends map control.
 			if (selected != null && selected.transform.IsChildOf(list.Root)) { mapFocus = false; return; }
-			bool zoom = CyribexInput.PadDown(PadButton.A);
-			map.Pad(ZInput.GetJoyLeftStick(), ZInput.GetJoyRTrigger() - ZInput.GetJoyLTrigger(), zoom, UnityEngine.Time.unscaledDeltaTime);
-			// A is consumed after zooming so the window's own A handling does not also act on it.
-			if (zoom) CyribexInput.PadConsume(PadButton.A);
+			bool select = CyribexInput.PadDown(PadButton.A);
+			map.Pad(ZInput.GetJoyLeftStick(), ZInput.GetJoyRTrigger() - ZInput.GetJoyLTrigger(), select, UnityEngine.Time.unscaledDeltaTime);
+			// A is consumed after selecting so the window's own A handling does not also act on it.
+			if (select) CyribexInput.PadConsume(PadButton.A);
 			return;
 		}
 	}

@@ -286,25 +286,25 @@ namespace ZalraRia.Cairn.Runtime
             // of catch-up runs.
             nextApply = now + ApplySeconds;
             var s = Plugin.Settings;
-            var affliction = GatePolicy.Holds(CairnModules.Facts());
+            var held = GatePolicy.Holds(CairnModules.Facts());
             foreach (var info in VisibilityEffects.All)
             {
                 // With no settings or before the plugin is ready, nothing is removed, so hidden
                 // targets are restored on the next pass.
-                Removing[(int)info.Effect] = s != null && Plugin.Ready && s.Removes(info.Effect, affliction);
+                Removing[(int)info.Effect] = s != null && Plugin.Ready && s.Removes(info.Effect, held);
             }
 
             var reading = s != null && Plugin.Ready;
             fogStrength = reading
-                ? s.Strength(CairnSettings.VisibilityStrength.DistanceFog, affliction,
+                ? s.Strength(CairnSettings.VisibilityStrength.DistanceFog, held,
                     VisibilityEffect.DistanceFog)
                 : 1f;
             mistStrength = reading
-                ? s.Strength(CairnSettings.VisibilityStrength.Mist, affliction,
+                ? s.Strength(CairnSettings.VisibilityStrength.Mist, held,
                     VisibilityEffect.MistlandsMist, VisibilityEffect.ParticleMist)
                 : 1f;
             smokeStrength = reading
-                ? s.Strength(CairnSettings.VisibilityStrength.Smoke, affliction, VisibilityEffect.Smoke)
+                ? s.Strength(CairnSettings.VisibilityStrength.Smoke, held, VisibilityEffect.Smoke)
                 : 1f;
 
             // Named searches on the slower cadence.
