@@ -98,7 +98,7 @@ namespace ZalraRia.Cairn.Runtime
             failureLogged = true;
             UnityEngine.Debug.LogWarning("[Cairn] Exploration " + what + " skipped: " + error.GetType().Name + ": " + error.Message);
         }
-        private const int ExplorationNumber = 1828632269;
+        private const int ExplorationNumber = ExplorationSkill.GameType;
         private static int interacting;
         private static bool naturalResponse;
         private static CyribexSkill skill;

@@ -24,7 +24,7 @@ public static class CairnHud
     /// Icons are 15 units on screen. The mask texture is 16 pixels square, so SetIcon also uses
     /// this value as the index of the last pixel row.
     /// </summary>
-    private const int IconSize = 15;
+    private const int IconSize = HudLayout.IconSize;
     private static readonly Color Cream = new(1f, 0.9f, 0.68f, 1f);
     private static readonly Color Gold = new(0.86f, 0.7f, 0.4f, 1f);
     private static readonly Color MoonTint = new(0.8f, 0.84f, 0.92f, 1f);
@@ -216,15 +216,15 @@ public static class CairnHud
 
         HudSize size = drawnSize;
         // The radius inputs row needs at least 640 units. The default width is kept otherwise.
-        int width = options.ShowRadiusInputs ? Math.Max(size.Width, 640) : size.Width;
+        int width = options.ShowRadiusInputs ? Math.Max(size.Width, HudLayout.MaxWidth) : size.Width;
         panel.Root.sizeDelta = new Vector2(width, size.Height);
 
         var screen = parent as RectTransform;
         int screenW = Mathf.RoundToInt(screen != null ? screen.rect.width : Screen.width);
         int screenH = Mathf.RoundToInt(screen != null ? screen.rect.height : Screen.height);
-        // The home position is computed from the scaled width. 1.3333334 is the same scale passed
+        // The home position is computed from the scaled width. HudLayout.Scale is the same scale passed
         // to panel.Update, so a 240-wide panel takes 320 screen units.
-        var home = HudLayout.Home(screenW, Mathf.CeilToInt(width * 1.3333334f));
+        var home = HudLayout.Home(screenW, Mathf.CeilToInt(width * HudLayout.Scale));
         var place = (screenW, screenH, width, size.Height);
         // The panel is moved home only when the screen or panel size changes, so a position the
         // user dragged it to survives ordinary frames.
@@ -247,13 +247,13 @@ public static class CairnHud
         // The strip is 44 units narrower than the panel, which leaves 22 units of margin on each
         // side.
         DrawCompass(
-            options.ShowCompass, rows, heading, width - 44, width, player, settings,
+            options.ShowCompass, rows, heading, width - 2 * HudLayout.StripCap, width, player, settings,
             language, revision);
 
         // The second argument is true only while the cursor is free and visible, which is when the
         // panel can be dragged.
         panel.Update(true, ZCursor.LockState != CursorLockMode.Locked && ZCursor.IsVisible,
-            1.3333334f, 0f);
+            HudLayout.Scale, 0f);
         // Set last so it reflects whether this frame actually drew the tempest row.
         TempestNotice.HudRowDrawn = WeatherDisplayCapability.Showing(
             panel.Root.gameObject.activeInHierarchy,
@@ -357,8 +357,7 @@ public static class CairnHud
             eventKey ?? CairnTextKeys.Weather(category)) : "";
         string forecast = line.Visible ? CairnForecast.Text(line) : "";
         bool hasClock = clock.Length > 0;
-        const float ClockIconWidth = IconSize + 3f;
-        float dateWidth = 7f;
+        const float ClockIconWidth = IconSize + HudLayout.IconGap;
         int statusTop = HudLayout.Top(rows, HudRow.Status);
         float iconY = statusTop + 1f;
 
@@ -371,7 +370,7 @@ public static class CairnHud
             clockText.GetPreferredValues(clock).x, timeRoom) : 0f;
         float clockBlock = timeIcon + timeWidth;
 
-        const int WeatherSize = 12, WeatherFloor = 8;
+        const float WeatherSize = HudLayout.StatusFontSize, WeatherFloor = HudLayout.StatusMinFontSize;
         weatherText.fontSize = WeatherSize;
         float weatherRoom = HudLayout.WeatherTextRoom(panelWidth, hasClock ? clockBlock : 0f);
         string combined = forecast.Length > 0 && weather.Length > 0
@@ -398,7 +397,7 @@ public static class CairnHud
         float weatherBlock = drawReading ? weatherIconWidth + weatherWidth : 0f;
 
         (float clockX, float dividerX, float weatherX) = HudLayout.StatusPlaces(
-            panelWidth, hasClock ? clockBlock : 0f, weatherBlock, dateWidth);
+            panelWidth, hasClock ? clockBlock : 0f, weatherBlock, HudLayout.StatusGap);
 
         if (hasClock && drawReading)
         {
@@ -419,7 +418,7 @@ public static class CairnHud
             }
             clockText.alignment = TextAlignmentOptions.Left;
             Place(clockText.rectTransform, clockContentX, statusTop,
-                timeWidth + 2f, 17);
+                timeWidth + 2f, HudLayout.StatusHeight);
         }
         else
         {
@@ -447,7 +446,7 @@ public static class CairnHud
             Place(weatherIcon.rectTransform, weatherX, iconY, IconSize, IconSize);
             weatherText.alignment = TextAlignmentOptions.Left;
             Place(weatherText.rectTransform, weatherX + weatherIconWidth,
-                statusTop, weatherWidth + 2f, 17);
+                statusTop, weatherWidth + 2f, HudLayout.StatusHeight);
         }
         else
         {
@@ -512,9 +511,9 @@ public static class CairnHud
         bool show = rows.Contains(HudRow.Heading);
         // The inset sits 2 units above the row top (+12 −14).
         int headingTop = (show ? HudLayout.Top(rows, HudRow.Heading) : 0)
-            + 12 - 14;
-        SetPlate(HudRow.Heading, show, (panelWidth - 64f) * 0.5f,
-            headingTop, 64f, 14f,
+            + HudLayout.HeadingHeight - HudLayout.HeadingInsetHeight;
+        SetPlate(HudRow.Heading, show, (panelWidth - HudLayout.HeadingInsetWidth) * 0.5f,
+            headingTop, HudLayout.HeadingInsetWidth, HudLayout.HeadingInsetHeight,
             KitHudArt.CompassInset, 56f);
         TMP_Text label = labels[HudRow.Heading];
         label.gameObject.SetActive(show);
@@ -524,7 +523,7 @@ public static class CairnHud
         }
         HeadingParts parts = HudText.Heading(heading);
         label.text = CairnText.Format("hud_heading", parts.Degrees, CairnText.Text(parts.PointKey));
-        Place(label.rectTransform, (panelWidth - 64f) * 0.5f + 6f,
+        Place(label.rectTransform, (panelWidth - HudLayout.HeadingInsetWidth) * 0.5f + 6f,
             headingTop + 1f, 52, 13);
     }
 
@@ -547,7 +546,7 @@ public static class CairnHud
             {
                 bool show = rows.Contains(row);
                 int rowTop = show ? HudLayout.Top(rows, row) : 0;
-                SetPlate(row, show, 0f, rowTop, panelWidth, 14f, KitHudArt.HeadingPlate, 46f);
+                SetPlate(row, show, 0f, rowTop, panelWidth, HudLayout.ExtraRowHeight, KitHudArt.HeadingPlate, 46f);
                 labels[row].gameObject.SetActive(show);
                 if (!show)
                 {
@@ -556,7 +555,7 @@ public static class CairnHud
                 // The tempest label is positioned by DrawTempest, which centres it with or without
                 // a glyph.
                 if (row == HudRow.Tempest) continue;
-                Place(labels[row].rectTransform, 13.2f, rowTop, panelWidth - 26.4f, 14);
+                Place(labels[row].rectTransform, 13.2f, rowTop, panelWidth - 26.4f, HudLayout.ExtraRowHeight);
             }
         }
 
@@ -623,7 +622,7 @@ public static class CairnHud
         {
             eventIcon.gameObject.SetActive(false);
             label.alignment = TextAlignmentOptions.Center;
-            Place(label.rectTransform, left, rowTop, width, 14);
+            Place(label.rectTransform, left, rowTop, width, HudLayout.ExtraRowHeight);
             return;
         }
         const float glyphSize = IconSize - 4f;
@@ -639,7 +638,7 @@ public static class CairnHud
             glyphSize, glyphSize);
         label.alignment = TextAlignmentOptions.Left;
         Place(label.rectTransform, blockX + glyphSize + glyphGap, rowTop,
-            textWidth + 2f, 14);
+            textWidth + 2f, HudLayout.ExtraRowHeight);
     }
 
     private static Sprite EventGlyph(TempestGlyph glyph) => glyph switch
@@ -769,7 +768,7 @@ public static class CairnHud
     private static void Build(Transform root)
     {
         panel = KitHudPanel.Create(
-            root, "Cairn_Hud", new Vector2(240f, 51f), Vector2.zero,
+            root, "Cairn_Hud", new Vector2(HudLayout.MinWidth, 51f), Vector2.zero,
             "com.cyribex.cairn", "Cairn_Hud");
         if (panel == null) return;
         owner = root;
@@ -943,7 +942,7 @@ public static class CairnHud
         int top = HudLayout.Top(rows, HudRow.Compass);
         float centre = panelWidth * 0.5f;
         int span = settings.Get(CairnSettings.Hud.StripDegrees);
-        Place(pointer.rectTransform, centre - 1, top + 1, 2, 6);
+        Place(pointer.rectTransform, centre - 1, top + HudLayout.PointerTop, 2, HudLayout.PointerHeight);
         int markIndex = 0;
         foreach (StripMark mark in Compass.Marks(heading, span, width))
         {
@@ -1053,7 +1052,7 @@ public static class CairnHud
             tone.a *= Compass.EdgeFade(tick.Offset, width);
             label.color = tone;
             label.fontSize = tick.Major ? 10 : 8;
-            Place(label.rectTransform, centre + tick.Offset - 14f, top + 8, 28f, 14f);
+            Place(label.rectTransform, centre + tick.Offset - 14f, top + HudLayout.TickLabelTop, 28f, HudLayout.TickLabelHeight);
         }
 
     }

@@ -32,7 +32,7 @@ namespace ZalraRia.Cairn.Runtime
         private bool framed;
         private MarkerMapPlan plan;
 
-        private static readonly Color Dimmed = new Color(1f, 1f, 1f, 0.7f);
+        private static readonly Color Dimmed = new Color(1f, 1f, 1f, MarkerMapImage.DimmedAlpha);
 
         private CairnMarkerMap(KitMapView view)
         {
@@ -213,7 +213,7 @@ namespace ZalraRia.Cairn.Runtime
                 Vector3 look = player.transform.forward;
                 drawn.Add(new KitMapPin(new Vector2(mx, my), arrow, "", true)
                 {
-                    Size = 22f,
+                    Size = MarkerMapImage.ArrowSize,
                     Rotation = MarkerMapImage.PlayerRotation(Compass.Heading(look.x, look.z)),
                 });
             }

@@ -32,13 +32,13 @@ namespace ZalraRia.Cairn.Runtime
             }
             if (panel == null)
             {
-                panel = KitHudPanel.Create(root, "Cairn_MinimapEffects", new Vector2(width, 40f), Vector2.zero, "com.cyribex.cairn", "Cairn_MinimapEffects");
+                panel = KitHudPanel.Create(root, "Cairn_MinimapEffects", new Vector2(width, SleepRowLayout.Height), Vector2.zero, "com.cyribex.cairn", "Cairn_MinimapEffects");
                 if (panel == null) return false;
                 owner = root;
                 moon = Glyph("Moon", KitGlyphSprites.Of(KitGlyph.Moon));
                 bed = Glyph("Bed", KitGlyphSprites.Of(KitGlyph.Sleep));
                 count = Text("SleepCount", Cream, TextAlignmentOptions.Center);
-                boost = Text("SleepBoost", new Color32((byte)SleepRowLayout.BoostColour[0], (byte)SleepRowLayout.BoostColour[1], (byte)SleepRowLayout.BoostColour[2], 255), TextAlignmentOptions.MidlineLeft);
+                boost = Text("SleepBoost", new Color32(SleepRowLayout.BoostColour[0], SleepRowLayout.BoostColour[1], SleepRowLayout.BoostColour[2], 255), TextAlignmentOptions.MidlineLeft);
                 // The plate is first sibling so it draws behind the glyphs, and stays hidden until
                 // dressed.
                 plate = Glyph("SleepPlate", null); plate.color = Color.white; plate.preserveAspect = false; plate.transform.SetAsFirstSibling(); plate.gameObject.SetActive(false);
@@ -56,15 +56,17 @@ namespace ZalraRia.Cairn.Runtime
             // kept visible.
             if (drawn == input) { panel.Update(true, false, 1f, 0f); return true; }
             drawn = input;
-            Place(plate.rectTransform, 0, 0, width, 40f);
+            Place(plate.rectTransform, 0, 0, width, SleepRowLayout.Height);
             // Rivets are 9 by 9, inset 3 from each corner of the 40-high plate; the lower pair
             // sits at 28 so 28 + 9 + 3 = 40.
-            Place(rivets[0].rectTransform, 3, 3, 9, 9); Place(rivets[1].rectTransform, width - 3 - 9, 3, 9, 9);
-            Place(rivets[2].rectTransform, 3, 28, 9, 9); Place(rivets[3].rectTransform, width - 3 - 9, 28, 9, 9);
-            var cells = new SleepRowCells(width, 40f);
-            Place(moon.rectTransform, cells.MoonX, 11, 18f, 18f); Place(bed.rectTransform, cells.BedX, 10, 20f, 20f);
-            Place(count.rectTransform, cells.CountX, 0, cells.CountWidth, 40f); Place(boost.rectTransform, cells.BoostX, 0, 36f, 40f);
-            panel.Root.sizeDelta = new Vector2(width, 40f); panel.SetPosition(position);
+            Place(rivets[0].rectTransform, SleepRowCells.RivetInset, SleepRowCells.RivetInset, SleepRowCells.Rivet, SleepRowCells.Rivet);
+            Place(rivets[1].rectTransform, width - SleepRowCells.RivetInset - SleepRowCells.Rivet, SleepRowCells.RivetInset, SleepRowCells.Rivet, SleepRowCells.Rivet);
+            Place(rivets[2].rectTransform, SleepRowCells.RivetInset, 28, SleepRowCells.Rivet, SleepRowCells.Rivet);
+            Place(rivets[3].rectTransform, width - SleepRowCells.RivetInset - SleepRowCells.Rivet, 28, SleepRowCells.Rivet, SleepRowCells.Rivet);
+            var cells = new SleepRowCells(width, SleepRowLayout.Height);
+            Place(moon.rectTransform, cells.MoonX, 11, SleepRowCells.Moon, SleepRowCells.Moon); Place(bed.rectTransform, cells.BedX, 10, SleepRowCells.Bed, SleepRowCells.Bed);
+            Place(count.rectTransform, cells.CountX, 0, cells.CountWidth, SleepRowLayout.Height); Place(boost.rectTransform, cells.BoostX, 0, SleepRowCells.BoostWidth, SleepRowLayout.Height);
+            panel.Root.sizeDelta = new Vector2(width, SleepRowLayout.Height); panel.SetPosition(position);
             // Empty strings read as 0, so no data shows as "0/0".
             count.text = (line.Sleeping.Length > 0 ? line.Sleeping : "0") + "/" + (line.Players.Length > 0 ? line.Players : "0");
             // With nobody asleep the count and bed dim to 0.6 alpha.

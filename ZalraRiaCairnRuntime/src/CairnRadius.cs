@@ -112,7 +112,7 @@ namespace ZalraRia.Cairn.Runtime
             Nearby.Clear();
             // The 21 unit range is the distance within which a player attached to a ship makes the
             // local player count as near a ship.
-            Player.GetPlayersInRange(player.transform.position, 21f, Nearby);
+            Player.GetPlayersInRange(player.transform.position, RadiusModel.ShipShareRange, Nearby);
             bool result = Nearby.Any(p => p != null && p.IsAttachedToShip());
             Nearby.Clear();
             return result;

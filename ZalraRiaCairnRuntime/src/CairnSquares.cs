@@ -11,7 +11,7 @@ namespace ZalraRia.Cairn.Runtime;
 /// </summary>
 public static class CairnSquares
 {
-	private static readonly KitColumnSquare comfort = new(500, "cairn_comfort");
+	private static readonly KitColumnSquare comfort = new(ColumnSquares.ComfortRank, ColumnSquares.ComfortId);
 	private static float nextWrite;
 
 	public static void Tick()
