@@ -258,7 +258,7 @@ public static class SourceImport
             case CairnSetting<float>:
                 return float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var number) && !float.IsNaN(number) && !float.IsInfinity(number)
                     ? Checked(number)
-                    : (object)Fallback("unreadable \"" + text + "\"");
+                    : Fallback("unreadable \"" + text + "\"");
 
             case CairnSetting<int>:
                 // An integer setting also accepts a decimal written by the old add-on. It is
@@ -268,7 +268,7 @@ public static class SourceImport
                     ? Checked(whole)
                     : float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var rounded) && !float.IsNaN(rounded) && !float.IsInfinity(rounded)
                         ? Checked((int)Math.Round(rounded, MidpointRounding.AwayFromZero))
-                        : (object)Fallback("unreadable \"" + text + "\"");
+                        : Fallback("unreadable \"" + text + "\"");
 
             case CairnSetting<string>:
                 return Checked(text);
@@ -280,7 +280,7 @@ public static class SourceImport
                 var name = text.Replace(" ", "");
                 return target.ValueType.IsEnum && target.Choices.Any(c => string.Equals(c, name, StringComparison.OrdinalIgnoreCase))
                     ? Enum.Parse(target.ValueType, name, true)
-                    : (object)Fallback("unknown value \"" + text + "\"");
+                    : Fallback("unknown value \"" + text + "\"");
         }
     }
 
