@@ -140,9 +140,9 @@ namespace ZalraRia.Cairn.Runtime
             EnvSetup setup = Find(env, change.Name);
             // Without a matching setup the category is judged with zero fog and not wet.
             WeatherCategory category = WeatherCategories.Of(change.Name, setup != null ? setup.m_fogDensityDay : 0f, setup != null && setup.m_isWet, false);
-            string eventName = WeatherCategories.EventToken(change.Name);
+            string eventToken = WeatherCategories.EventToken(change.Name);
             // Event weathers get their own text key; all others are labelled by category.
-            string label = eventName != null ? CairnTextKeys.TempestToken(eventName) : CairnTextKeys.Weather(category);
+            string label = eventToken != null ? CairnTextKeys.TempestToken(eventToken) : CairnTextKeys.Weather(category);
             string point = "";
             int percent = 0;
             if (setup != null)

@@ -208,10 +208,10 @@ public static class HudLayout
     }
 
     /// <summary>
-    /// Where the clock glyph, the clock text and the weather group start. Both groups go in
+    /// Where the clock glyph, the divider and the weather group start. Both groups go in
     /// the middle together, and a single group sits dead centre.
     /// </summary>
-    public static (float Icon, float Text, float Weather) StatusPlaces(float panelWidth, float clockGroup, float weatherGroup, float gap)
+    public static (float Icon, float Divider, float Weather) StatusPlaces(float panelWidth, float clockGroup, float weatherGroup, float gap)
     {
         float c = panelWidth * 0.5f;
         if (clockGroup <= 0f)
@@ -224,8 +224,8 @@ public static class HudLayout
             return (c - clockGroup * 0.5f, c, c);
         }
 
-        // Example: width 240, clock 60, weather 80, gap 7 puts the clock at 120 - 77 = 43, its
-        // text at 110 and the weather at 117.
+        // Example: width 240, clock 60, weather 80, gap 7 puts the clock at 120 - 77 = 43, the
+        // divider at 110 and the weather at 117.
         float start = c - (clockGroup + 2f * gap + weatherGroup) * 0.5f;
         return (start, start + clockGroup + gap, start + clockGroup + 2f * gap);
     }

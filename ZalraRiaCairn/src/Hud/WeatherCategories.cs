@@ -247,7 +247,7 @@ namespace ZalraRia.Cairn.Hud
         /// <summary>Wind point key, or "".</summary>
         public string WindPoint { get; }
 
-        /// <summary>Wind probability percentage.</summary>
+        /// <summary>Wind strength percentage.</summary>
         public int WindPercent { get; }
 
         /// <summary>The incoming category whose banner the panel swaps in.</summary>
